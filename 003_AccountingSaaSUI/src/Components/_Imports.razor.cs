@@ -12,10 +12,6 @@ using AccountingSaaS.UI;
 using AccountingSaaS.UI.Components;
 using AccountingSaaS.UI.Components.Shared;
 using AccountingSaaS.UI.Services;
-using AccountingSaaS.API;
-using AccountingSaaS.Core.Data;
-using AccountingSaaS.Core.Models;
-using AccountingSaaS.Repository.Data;
 
 namespace AccountingSaaS.UI.Components;
 

@@ -4,6 +4,7 @@ using System.Text.Json;
 
 namespace AccountingSaaS.UI.Services.Agent.Loop;
 
+#if LEGACY_LEDGER_LOOP_HASHES // duplicate of the LedgerLoopHashes in LedgerLoopHashes.cs that the build uses; kept out of the build
 /// <summary>
 /// Every hash is lowercase hex SHA-256 over UTF-8 camelCase JSON. Changing the property order or
 /// naming of the inputs changes every hash and breaks matching with already stored intents.
@@ -61,6 +62,7 @@ public static class LedgerLoopHashes
         return $"{reasonHash}:{noteHash}";
     }
 }
+#endif
 
 public sealed class CanonicalRequestHashInput
 {

@@ -4,6 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace AccountingSaaS.UI.Services.Agent.Loop;
 
+#if LEGACY_LEDGER_LOOP_STORE // duplicate of the LoopStore in LoopStore.cs that the build uses; kept out of the build
 /// <summary>
 /// Each method opens its own SQLite connection. Only ApplySuccessfulProjection and
 /// MarkReconciliationRequired group their writes in one transaction.
@@ -582,6 +583,7 @@ public sealed class LoopStore
 
     private static string? Get(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
 }
+#endif
 
 public sealed class LoopCaseRecord
 {
