@@ -234,7 +234,7 @@ namespace AccountingSaaS.UI.Components.Pages.Auth
         private System.Threading.Timer? cooldownTimer;
 
         // API Base URL
-        private string _apiBaseUrl = "https://accounts.example/api/";
+        private string _apiBaseUrl => AccountingSaaS.UI.Services.AuthenticatedApiClient.ApiBaseUrl + "/";
 
         /// <summary>
         /// These property names are lowercase on purpose. The default System.Text.Json options
