@@ -5,6 +5,7 @@ using AccountingSaaS.UI.Services.Agent.Loop;
 using AccountingSaaS.Agent.Mcp;
 using System.Text.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
@@ -89,6 +90,15 @@ public class LocalAgentApiServer
         // other hosts. If StartAsync is called twice, the first app is overwritten without being
         // stopped.
         builder.WebHost.UseUrls($"http://127.0.0.1:{_port}", $"http://[::1]:{_port}");
+        // The MCP tools take their services from the program's provider, as the REST routes do:
+        // AgentToolService from a program scope that lives as long as the MCP request, the
+        // orchestrator from the root provider.
+        builder.Services.AddScoped(_ => new ProgramScope(_rootServices.CreateScope()));
+        builder.Services.AddScoped(sp => sp.GetRequiredService<ProgramScope>().Services.GetRequiredService<AgentToolService>());
+        builder.Services.AddSingleton(_ => _rootServices.GetRequiredService<LedgerLoopOrchestrator>());
+        // TelvotoMcpTools is static, so it can't be a type argument; the cast picks the overload
+        // that takes tool types (a bare array would bind to WithTools<T>(T target)).
+        builder.Services.AddMcpServer().WithHttpTransport().WithTools((IEnumerable<Type>)[typeof(TelvotoMcpTools)]);
         _app = builder.Build();
 
         // This middleware is registered before every endpoint, so it guards all routes, including
@@ -218,7 +228,7 @@ public class LocalAgentApiServer
             return await Execute(a => a.GetTaxEstimationAsync(start, end));
         });
 
-        app.MapGet("/api/receipts", async (int? transactionId, bool unlinkedOnly) =>
+        app.MapGet("/api/receipts", async (int? transactionId, bool unlinkedOnly = false) =>
             await Execute(a => a.ListReceiptsAsync(transactionId, unlinkedOnly)));
 
         app.MapGet("/api/filing-checklist/{year:int}", async (int year) =>
@@ -306,9 +316,11 @@ public class LocalAgentApiServer
         // false.
         app.MapPost("/api/transactions/{id:int}/delete", async (int id, HttpContext ctx) =>
         {
-            var body = await JsonSerializer.DeserializeAsync<ConfirmOnlyRequest>(
-                ctx.Request.Body,
-                new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+            using var reader = new StreamReader(ctx.Request.Body);
+            var text = await reader.ReadToEndAsync();
+            var body = string.IsNullOrWhiteSpace(text)
+                ? null
+                : JsonSerializer.Deserialize<ConfirmOnlyRequest>(text, new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             return await ExecuteWrite(a => a.DeleteTransactionAsync(id, body?.Confirm ?? false));
         });
 
@@ -349,6 +361,9 @@ public class LocalAgentApiServer
         });
 
         MapLedgerLoopEndpoints(app);
+
+        // MCP (Streamable HTTP) on the same listener, behind the same token middleware.
+        app.MapMcp("/mcp");
     }
 
     private void MapLedgerLoopEndpoints(WebApplication app)
@@ -598,5 +613,12 @@ public class LocalAgentApiServer
     private sealed class ConfirmOnlyRequest
     {
         public bool Confirm { get; set; }
+    }
+
+    /// <summary>A scope of the program's provider, disposed with the MCP request that opened it.</summary>
+    private sealed class ProgramScope(IServiceScope scope) : IDisposable
+    {
+        public IServiceProvider Services => scope.ServiceProvider;
+        public void Dispose() => scope.Dispose();
     }
 }

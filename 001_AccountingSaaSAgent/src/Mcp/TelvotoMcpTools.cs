@@ -475,7 +475,7 @@ public static class TelvotoMcpTools
             }
 
             var result = await orch.ReconcileAsync(
-                    tenantId, ledgerId, commitIdempotencyKey, intentId, createProjection: true, draft: draftInput)
+                    tenantId, ledgerId, commitIdempotencyKey, intentId, applyProjection: true, draft: draftInput)
                 .ConfigureAwait(false);
             return ToAgentResult(result);
         });

@@ -353,7 +353,7 @@ public class AgentToolService
         }
         // Type and size checks run on the name the reader resolved, not on request.Filename. In
         // the path case, the name therefore comes from the file itself.
-        if (!_receiptService.IsAllowedFile(actualFilename))
+        if (!_receiptService.IsAllowedFile(actualFilename, null))
         {
             return Fail("許可されていないファイル形式です。", "FILE_TYPE_NOT_ALLOWED", new { Filename = actualFilename }, "許可されている形式 (PDF, JPEG, PNG, WebP) のファイルを指定してください。");
         }
@@ -756,7 +756,7 @@ public class AgentToolService
 
         // Saves the parsed document, with account names attached, and tags it with the source
         // value.
-        var (ok, message) = await _goalsService.SaveAsync(document ?? new BusinessGoalsDocument(), source, attachAccountNames: true);
+        var (ok, message) = await _goalsService.SaveAsync(document ?? new BusinessGoalsDocument(), source);
         if (!ok)
         {
             return Fail(message ?? "目標の保存に失敗しました。", "SAVE_GOALS_FAILED", new { Details = message }, "目標保存処理のエラー内容を確認し、時間をおいて再実行してください。");
