@@ -172,6 +172,26 @@ public static class FileEndpoints
             return Ok(new { success = true, message = "保存しました" });
         });
 
+        // UserSettingsService.TryPullFiscalMonthFromCloudAsync / SyncFiscalMonthToCloudAsync.
+        app.MapGet("/api/web/settings.php", async (HttpRequest req, Store store) =>
+        {
+            var f = await Fields.ReadAsync(req);
+            var user = Authenticate(req, f, store);
+            if (user == null) return Unauthorized();
+            int? month = store.Read(s => s.FiscalStartMonths.TryGetValue(user.DataOwnerId, out var m) ? m : (int?)null);
+            return Ok(month is { } m ? new { success = true, fiscal_year_start_month = m } : (object)new { success = true });
+        });
+        app.MapPost("/api/web/settings.php", async (HttpRequest req, Store store) =>
+        {
+            var f = await Fields.ReadAsync(req);
+            var user = Authenticate(req, f, store);
+            if (user == null) return Unauthorized();
+            if (f.Json("fiscal_year_start_month") is not { ValueKind: JsonValueKind.Number } m || !m.TryGetInt32(out var month) || month is < 1 or > 12)
+                return Fail("fiscal_year_start_month がありません", StatusCodes.Status400BadRequest);
+            store.Write(s => s.FiscalStartMonths[user.DataOwnerId] = month);
+            return Ok(new { success = true });
+        });
+
         // Served from the data files shipped in data/, as NotificationService, TaxConfigService and EtaxConfigService read them.
         app.MapGet("/get_announcements.php", () => DataFile("announcements.json"));
         app.MapGet("/version.json", () => DataFile("version.json"));

@@ -10,7 +10,7 @@ public class FixedAssetHistory
     public int Id { get; set; }
     public int FixedAssetId { get; set; }
     public FixedAsset? FixedAsset { get; set; }
-    public int Year { get; set; }
+    public int? Year { get; set; }
     public string ChangeType { get; set; } = string.Empty;
 
     [Column(TypeName = "decimal(18,2)")]
