@@ -26,12 +26,14 @@ public static class TestProgram
     private static readonly Lazy<Task<(IServiceProvider, AgentGatewayHost?, WebApplication)>> Started = new(StartAsync);
     private static string? _ownerEmail;
 
-    /// <summary>Runs before anything reads the app-data folder (SpecialFolder.ApplicationData).</summary>
+    /// <summary>Runs before anything reads the app-data folders (SpecialFolder.ApplicationData, LocalApplicationData).</summary>
     [ModuleInitializer]
     internal static void PointAppDataAtTempFolder()
     {
         Directory.CreateDirectory(Path.Combine(Root, "config"));
+        Directory.CreateDirectory(Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
         Environment.SetEnvironmentVariable("TELVOTO_AGENT_TOKEN", AgentToken);
     }
 

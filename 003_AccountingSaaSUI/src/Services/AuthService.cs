@@ -298,14 +298,16 @@ public class AuthService
         }
     }
     /// <summary>
-    /// The password and department are sent exactly as given. The local ApplicationUser is not
-    /// updated here.
+    /// The password and department are sent exactly as given, with the signed-in user's token (the
+    /// desktop sign-in keeps no password). The local ApplicationUser is not updated here.
     /// </summary>
     public async Task<(bool Success, string Message)> UpdateProfileAsync(string userId, string password, string department)
     {
         try
         {
-            var request = new { user_id = userId, password = password, department = department };
+            using var scope = _scopeFactory.CreateScope();
+            var token = scope.ServiceProvider.GetService<ICredentialProvider>()?.CurrentToken;
+            var request = new { user_id = userId, password = password, department = department, token };
             var response = await _httpClient.PostAsJsonAsync($"{_apiBaseUrl}update_profile.php", request);
             var content = await response.Content.ReadAsStringAsync();
 

@@ -138,7 +138,7 @@ public class CsvImportService
 
                 // A rate that is present but cannot be parsed falls back to the account rules
                 // without an error.
-                if (!string.IsNullOrWhiteSpace(record.TaxRate) && decimal.TryParse(record.TaxRate, out var parsedRate))
+                if (!string.IsNullOrWhiteSpace(record.TaxRate) && TryParseTaxRate(record.TaxRate, out var parsedRate))
                 {
                     taxRate = parsedRate;
                 }
@@ -246,6 +246,22 @@ public class CsvImportService
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// A rate as a fraction ("0.10"), or as CsvExportService writes 税区分 ("10%", "8%（軽減）", "非課税"),
+    /// so an exported file imports with its rates.
+    /// </summary>
+    private static bool TryParseTaxRate(string text, out decimal rate)
+    {
+        text = text.Trim();
+        rate = 0m;
+        if (text == "非課税") return true;
+        var percent = text.IndexOf('%');
+        if (percent < 0) return decimal.TryParse(text, out rate);
+        if (!decimal.TryParse(text[..percent], out rate)) return false;
+        rate /= 100m;
+        return true;
     }
 
     public class ImportResult
