@@ -558,5 +558,12 @@ public static class LocalizationResources
         ["spreadsheet.title"] = T("スプレッドシート入力", "Spreadsheet Entry", "表格录入", "스프레드시트 입력", "Nhập bảng tính", "Entri Spreadsheet"),
         ["data_mgmt.title"] = T("データ管理", "Data Management", "数据管理", "데이터 관리", "Quản lý dữ liệu", "Pengurusan Data"),
         ["users.title"] = T("ユーザー管理", "User Management", "用户管理", "사용자 관리", "Quản lý người dùng", "Pengurusan Pengguna"),
+        ["accounts.name_required"] = T("科目名を入力してください。", "Enter an account name.", "请输入科目名称。", "과목명을 입력하세요.", "Nhập tên tài khoản.", "Masukkan nama akaun."),
+        ["accounts.duplicate"] = T("同じ名前の勘定科目が既にあります。", "An account with this name already exists.", "已存在同名科目。", "같은 이름의 계정과목이 이미 있습니다.", "Đã có tài khoản cùng tên.", "Akaun dengan nama ini sudah wujud."),
+        ["backup.upload_now"] = T("今すぐバックアップ", "Back up now", "立即备份", "지금 백업", "Sao lưu ngay", "Sandar sekarang"),
+        ["backup.check"] = T("更新を確認", "Check for updates", "检查更新", "업데이트 확인", "Kiểm tra cập nhật", "Semak kemas kini"),
+        ["backup.restore"] = T("クラウドから復元", "Restore from cloud", "从云端恢复", "클라우드에서 복원", "Khôi phục từ đám mây", "Pulihkan dari awan"),
+        ["backup.cloud_updated"] = T("クラウドの最終バックアップ: {0}", "Latest cloud backup: {0}", "云端最新备份：{0}", "클라우드 최신 백업: {0}", "Bản sao lưu mới nhất: {0}", "Sandaran awan terkini: {0}"),
+        ["backup.restore_confirm"] = T("この端末のデータをクラウドのバックアップで置き換えます。よろしいですか？", "This replaces the data on this device with the cloud backup. Continue?", "将用云端备份替换本机数据。是否继续？", "이 기기의 데이터를 클라우드 백업으로 바꿉니다. 계속할까요?", "Dữ liệu trên máy sẽ được thay bằng bản sao lưu đám mây. Tiếp tục?", "Data pada peranti ini akan diganti dengan sandaran awan. Teruskan?"),
     };
 }

@@ -233,7 +233,7 @@ namespace AccountingSaaS.UI.Components.Pages
 
             try
             {
-                var result = await LicenseService.VerifyAndActivateAsync(LicenseKey);
+                (bool Valid, string Error) result = await LicenseService.VerifyAndActivateAsync(LicenseKey);
                 // On success IsSuccess switches the whole card to the success view; IsError stays
                 // false from the reset above.
                 if (result.Valid)

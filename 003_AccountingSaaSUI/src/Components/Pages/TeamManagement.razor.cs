@@ -288,7 +288,7 @@ public class TeamManagement : ComponentBase
         // Old messages are cleared first so that only the outcome of this request is shown.
         errorMessage = null; successMessage = null;
 
-        var result = await PermissionService.AddMemberAsync(currentUserId, newEmail, newPassword);
+        (bool Success, string Message) result = await PermissionService.AddMemberAsync(currentUserId, newEmail, newPassword);
 
         if (result.Success)
         {
@@ -320,7 +320,7 @@ public class TeamManagement : ComponentBase
 
         // On success the list is reloaded rather than the row removed locally, so the count and
         // the add form follow the server's state.
-        var result = await PermissionService.DeleteMemberAsync(currentUserId, member.Id);
+        (bool Success, string Message) result = await PermissionService.DeleteMemberAsync(currentUserId, member.Id);
 
         if (result.Success)
         {
@@ -345,7 +345,7 @@ public class TeamManagement : ComponentBase
         member.Permissions.CanWrite = canWrite;
         member.Permissions.CanViewReports = canView;
 
-        var result = await PermissionService.UpdatePermissionsAsync(currentUserId, member.Id, canWrite, canView);
+        (bool Success, string Message) result = await PermissionService.UpdatePermissionsAsync(currentUserId, member.Id, canWrite, canView);
         if (!result.Success)
         {
             errorMessage = "権限更新に失敗しました: " + result.Message;

@@ -227,7 +227,7 @@ public partial class TransactionEditModal
         
         // Unlinked receipts are fetched even for a new transaction, so existing receipts can be
         // offered for selection.
-        var unlinkedResponse = await ReceiptService.GetListAsync(null, includeUnlinkedOnly: true);
+        var unlinkedResponse = await ReceiptService.GetListAsync(null, unlinkedOnly: true);
         if (unlinkedResponse.Success)
         {
             unlinkedReceipts = unlinkedResponse.Receipts;
