@@ -87,9 +87,11 @@ public static class TestProgram
     }
 
     /// <summary>Signs one paid owner in through DesktopAuthenticationStateProvider (once per run).</summary>
-    public static async Task<DesktopAuthenticationStateProvider> SignInOwnerAsync()
+    public static async Task<DesktopAuthenticationStateProvider> SignInOwnerAsync() => await SignInOwnerAsync(await ServicesAsync());
+
+    /// <summary>Signs the owner in on the given provider (e.g. a page test's own container).</summary>
+    public static async Task<DesktopAuthenticationStateProvider> SignInOwnerAsync(IServiceProvider sp)
     {
-        var sp = await ServicesAsync();
         var auth = sp.GetRequiredService<DesktopAuthenticationStateProvider>();
         if (_ownerEmail == null)
         {
