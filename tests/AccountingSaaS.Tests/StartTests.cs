@@ -19,5 +19,12 @@ public class StartTests
         Assert.Contains("事業主借", equity);
         Assert.Contains("元入金", equity);
         Assert.NotNull(await TestProgram.GatewayAsync());
+
+        // The tax and e-Tax config sync in the background and cache the server's newer revision.
+        var cache = Path.Combine(TestProgram.Root, "data", "Telvoto");
+        for (var i = 0; i < 50 && !(File.Exists(Path.Combine(cache, "tax_config.json")) && File.Exists(Path.Combine(cache, "etax_config.json"))); i++)
+            await Task.Delay(100);
+        Assert.Contains("2026.2", File.ReadAllText(Path.Combine(cache, "tax_config.json")));
+        Assert.Contains("2026.2", File.ReadAllText(Path.Combine(cache, "etax_config.json")));
     }
 }
