@@ -36,18 +36,8 @@ public class LinkReceiptRequest
 }
 
 /// <summary>Body of register_expense_from_receipt: the entry plus the receipt file to upload and link.</summary>
-public class RegisterExpenseFromReceiptRequest
+public class RegisterExpenseFromReceiptRequest : CreateTransactionRequest
 {
-    public DateTime Date { get; set; }
-    public string Description { get; set; } = "";
-    public decimal Amount { get; set; }
-    public int DebitAccountId { get; set; }
-    public int CreditAccountId { get; set; }
-    public decimal TaxRate { get; set; } = 0.10m;
-    public decimal TaxAmount { get; set; }
-    public bool IsQualifiedInvoice { get; set; }
-    public string? InvoiceRegistrationNumber { get; set; }
-    public bool Confirm { get; set; }
     public string? FilePath { get; set; }
     public string? Base64Content { get; set; }
     public string? Filename { get; set; }
