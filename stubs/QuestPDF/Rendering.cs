@@ -22,9 +22,6 @@ internal static class Renderer
 
     public static byte[] Render(List<PageDescriptor> defs)
     {
-        if (Settings.License is null)
-            throw new InvalidOperationException("Set QuestPDF.Settings.License before generating a document.");
-
         var state = new PageState();
         var pages = new List<LaidOutPage>();
         using (var measure = XGraphics.CreateMeasureContext(new XSize(2000, 2000), XGraphicsUnit.Point, XPageDirection.Downwards))

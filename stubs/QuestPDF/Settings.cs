@@ -4,7 +4,7 @@ using QuestPDF.Infrastructure;
 
 namespace QuestPDF;
 
-/// <summary>Process-wide settings; a licence type must be declared before a document is generated.</summary>
+/// <summary>Process-wide settings: the licence type PdfExportService declares.</summary>
 public static class Settings
 {
     public static LicenseType? License { get; set; }
