@@ -923,6 +923,9 @@ public class Transactions : ComponentBase, IDisposable
             return;
         }
 
+        // The invoice fields are hidden for a non-taxable user, so their hidden default is not sent.
+        if (!IsTaxablePerson) NewTransaction.IsQualifiedInvoice = false;
+
         try
         {
             var (success, error, _, _) = await TransactionCommands.CreateAsync(NewTransaction, "UI");
