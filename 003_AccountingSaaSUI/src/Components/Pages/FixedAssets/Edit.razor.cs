@@ -29,6 +29,9 @@ namespace AccountingSaaS.UI.Components.Pages.FixedAssets
                 var asset = await DbContext.FixedAssets.FindAsync(Id.Value);
                 if(asset != null)
                 {
+                    // The page's context may still track this asset from an earlier visit, while
+                    // depreciation postings and undos write it through their own contexts.
+                    await DbContext.Entry(asset).ReloadAsync();
                     model = asset;
                 }
             }

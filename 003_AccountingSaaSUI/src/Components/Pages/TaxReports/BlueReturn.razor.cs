@@ -104,9 +104,9 @@ public partial class BlueReturn
 
         // 標準経費名リストを取得
         var mapping = EtaxConfigService.GetStandardAccountMapping();
-        // Several account names can map to one standard name, so duplicates are removed; the list
+        // The mapping's keys are the standard account names (its values are e-Tax codes); the list
         // is empty when no expense mapping is configured.
-        standardExpenseNames = mapping.Expenses?.Values.Distinct().OrderBy(n => n).ToList() ?? [];
+        standardExpenseNames = mapping.Expenses?.Keys.OrderBy(n => n).ToList() ?? [];
 
         // 未定義科目がある場合はマッピングモーダルを表示
         if (unmappedAccounts.Any())
