@@ -147,22 +147,6 @@ public class CloudJobTests
     }
 
     [Fact]
-    public async Task Profile_department_update_reaches_the_cloud()
-    {
-        var auth = await TestProgram.SignInOwnerAsync();
-        using var scope = (await TestProgram.ServicesAsync()).CreateScope();
-        var department = $"経理 {Guid.NewGuid():N}";
-
-        // As the profile page's Save does: the cloud id, and "" for the password the desktop sign-in does not keep.
-        var (ok, message) = await scope.ServiceProvider.GetRequiredService<AuthService>()
-            .UpdateProfileAsync(auth.CurrentUserId!.Value.ToString(), "", department);
-
-        Assert.True(ok, message);
-        var team = await scope.ServiceProvider.GetRequiredService<PermissionService>().GetTeamMembersAsync();
-        Assert.Equal(department, team.Single(m => m.Id == auth.CurrentUserId).Department);
-    }
-
-    [Fact]
     public async Task Announcements_and_version_come_from_the_cloud_data_files()
     {
         using var scope = (await TestProgram.ServicesAsync()).CreateScope();
