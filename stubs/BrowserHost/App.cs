@@ -21,7 +21,7 @@ public class App : ComponentBase
             <head>
                 <meta charset="utf-8" />
                 <meta name="viewport" content="width=device-width, initial-scale=1.0" />
-                <title>Telvoto</title>
+                <title>AccountingSaaS</title>
                 <base href="/" />
                 <link rel="stylesheet" href="_content/AccountingSaaS.UI/lib/bootstrap/css/bootstrap.min.css" />
                 <link rel="stylesheet" href="_content/AccountingSaaS.UI/lib/bootstrap-icons/font/bootstrap-icons.min.css" />
