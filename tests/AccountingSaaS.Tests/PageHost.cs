@@ -1,6 +1,9 @@
 using AccountingSaaS.Desktop;
+using AccountingSaaS.UI;
 using AccountingSaaS.UI.Components;
+using AccountingSaaS.UI.Services;
 using Bunit;
+using Bunit.TestDoubles;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -25,6 +28,25 @@ public static class PageHost
         if (signedIn)
             await TestProgram.SignInOwnerAsync(ctx.Services);
         return ctx;
+    }
+
+    /// <summary>
+    /// Goes on to the given address by the nav after the last navigation, as the host does: after a
+    /// page load (forceLoad) in a new scope that keeps the sign-in and the chosen database, as a new
+    /// web view load or circuit does; else in this scope.
+    /// </summary>
+    public static async Task<(BunitContext, IRenderedComponent<Routes>)> GoOnAsync(this BunitContext ctx, IRenderedComponent<Routes> routes, string uri)
+    {
+        var nav = ctx.Services.GetRequiredService<BunitNavigationManager>();
+        if (nav.History.First().Options.ForceLoad != true)
+        {
+            nav.NavigateTo(uri);
+            return (ctx, routes);
+        }
+        var next = await CreateAsync(signedIn: false);
+        next.Services.AddSingleton(ctx.Services.GetRequiredService<DbConnectionService>());
+        next.Services.AddSingleton(ctx.Services.GetRequiredService<DesktopAuthenticationStateProvider>());
+        return (next, next.Open(uri));
     }
 
     /// <summary>Renders Routes and navigates to the given address.</summary>

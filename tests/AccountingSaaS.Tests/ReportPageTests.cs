@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
@@ -154,6 +155,8 @@ public class ReportPageTests
         Assert.Contains(sales.Name, Encoding.UTF8.GetString(pnlCsv));
         Assert.StartsWith("bs_", bsCsvName);
         Assert.Contains(bank.Name, Encoding.UTF8.GetString(bsCsv));
+        var equityTotal = Encoding.UTF8.GetString(bsCsv).Split('\n').Single(l => l.StartsWith("純資産合計,"));
+        Assert.Equal(bs.TotalEquity + bs.NetIncome, decimal.Parse(equityTotal.Split(',')[1], CultureInfo.InvariantCulture));
         Assert.All(new[] { pnlPdf, bsPdf }, pdf => Assert.Equal("%PDF-", Encoding.ASCII.GetString(pdf, 0, 5)));
     }
 
@@ -164,6 +167,7 @@ public class ReportPageTests
         var tag = Tag();
         var special = await AddAccountAsync(ctx, $"特別費{tag}", AccountType.Expense);
         await CreateAsync(ctx, Entry($"特別 {tag}", 12345m, debit: special.Id, credit: 1, DateTime.Today));
+        await CreateAsync(ctx, Entry($"立替 {tag}", 4000m, debit: special.Id, credit: 24, DateTime.Today));
         BlueReturnReport report;
         using (var scope = ctx.Services.CreateScope())
             report = await scope.ServiceProvider.GetRequiredService<BlueReturnService>().GetBlueReturnReportAsync(DateTime.Today.Year);
@@ -187,7 +191,10 @@ public class ReportPageTests
         var code = etax.MapAccountName("消耗品費", "Expenses");
         var merged = report.PL.Expenses.Where(e => e.AccountName == special.Name || etax.MapAccountName(e.AccountName, "Expenses") == code).Sum(e => (long)Math.Floor(e.Amount));
         Assert.DoesNotContain(doc.Descendants(), e => e.Value == special.Name);
-        Assert.Equal(merged, long.Parse(doc.Descendants().Single(e => e.Name.LocalName == code).Value));
+        long Line(string name) => long.Parse(doc.Descendants().Single(e => e.Name.LocalName == name).Value);
+        Assert.Equal(merged, Line(code));
+        Assert.Equal((long)report.BS.Equity.Single(e => e.AccountName == "事業主借").Amount, Line("KOA2420080"));
+        Assert.Equal((long)Math.Floor(report.BS.TotalLiabilities + report.BS.TotalEquity + report.BS.NetIncome), Line("KOA2420990"));
         using var check = ctx.Services.CreateScope();
         var user = await check.ServiceProvider.GetRequiredService<ApplicationDbContext>().Users.AsNoTracking().SingleAsync(u => u.Id == UserId(ctx));
         Assert.Equal("消耗品費", JsonSerializer.Deserialize<Dictionary<string, string>>(user.CustomAccountMappingsJson!)![special.Name]);
@@ -358,6 +365,30 @@ public class ReportPageTests
         Wait(r, () => Assert.Contains("バックアップが完了しました", r.Find(".card-body .alert-success.mt-3").TextContent));
         await Click(r, "更新を確認");
         Wait(r, () => Assert.Contains("クラウドの最終バックアップ", r.Markup));
+    }
+
+    [Fact]
+    public async Task Signed_in_on_the_login_page_the_next_pages_save_into_the_users_books()
+    {
+        await using var first = await PageHost.CreateAsync(signedIn: false);
+        var login = first.Open("/login");
+        await Type(login, "input[type=email]", await TestProgram.OwnerEmailAsync());
+        await Change(login, "input[type=password]", TestProgram.Password);
+        await Submit(login, "form");
+        var nav = first.Services.GetRequiredService<NavigationManager>();
+        Wait(login, () => Assert.Equal(nav.BaseUri, nav.Uri));
+
+        var (ctx, r) = await first.GoOnAsync(login, "/profile");
+        await using var session = ctx;
+        var memo = $"青色申告メモ{Tag()}";
+        Wait(r, () => Assert.Equal(UserName(ctx), r.Find(".card-body input[disabled]").GetAttribute("value")));
+        await Type(r, "input[placeholder=自由記入欄]", memo);
+        await Click(r, "保存");
+        Assert.Contains("サーバー同期完了", r.Find(".alert-success").TextContent);
+        var books = ctx.Services.GetRequiredService<DbConnectionService>().GetDatabasePath();
+        Assert.EndsWith($"accounting_{UserId(ctx)}.db", books);
+        using var scope = ctx.Services.CreateScope();
+        Assert.Equal(memo, (await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Users.AsNoTracking().SingleAsync(u => u.Id == UserId(ctx))).Department);
     }
 
     [Fact]

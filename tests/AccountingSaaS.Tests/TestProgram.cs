@@ -93,6 +93,14 @@ public static class TestProgram
     public static async Task<DesktopAuthenticationStateProvider> SignInOwnerAsync(IServiceProvider sp)
     {
         var auth = sp.GetRequiredService<DesktopAuthenticationStateProvider>();
+        if (auth.CurrentToken == null)
+            Assert.True((await auth.LoginAsync(await OwnerEmailAsync(), Password)).Success);
+        return auth;
+    }
+
+    /// <summary>The paid owner's e-mail, registered and verified on first use.</summary>
+    public static async Task<string> OwnerEmailAsync()
+    {
         if (_ownerEmail == null)
         {
             var email = $"owner-{Guid.NewGuid():N}@example.com";
@@ -101,8 +109,6 @@ public static class TestProgram
             await SetPlanAsync(email);
             _ownerEmail = email;
         }
-        if (auth.CurrentToken == null)
-            Assert.True((await auth.LoginAsync(_ownerEmail, Password)).Success);
-        return auth;
+        return _ownerEmail;
     }
 }

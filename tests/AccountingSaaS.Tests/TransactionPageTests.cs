@@ -5,6 +5,8 @@ using AngleSharp.Dom;
 using Bunit;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.AspNetCore.Components.Web;
+using Microsoft.JSInterop;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -66,6 +68,48 @@ public class TransactionPageTests
         page.WaitForAssertion(() => Assert.NotNull(Row(page, $"テンプレ摘要{tag}")), Wait);
         var saved = await QueryAsync(ctx, db => db.Transactions.SingleAsync(t => t.Description == $"テンプレ摘要{tag}"));
         Assert.Equal((3300m, cash.Id, sales.Id), (saved.Amount, saved.DebitAccountId, saved.CreditAccountId));
+    }
+
+    [Fact]
+    public async Task Transactions_page_imports_its_own_csv_template_as_the_four_sample_entries()
+    {
+        await using var ctx = await PageHost.CreateAsync();
+        var L = ctx.Services.GetRequiredService<LocalizationService>();
+        var page = ctx.Open("/transactions");
+
+        page.WaitForElement("input[type=file]");
+        Toolbar(page, L.T("transactions.download_template")).Click();
+        DotNetStreamReference template = null!;
+        page.WaitForAssertion(() => template = (DotNetStreamReference)ctx.JSInterop.Invocations.Single(i => i.Identifier == "downloadFileFromStream").Arguments[1]!, Wait);
+        page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(((MemoryStream)template.Stream).ToArray(), "取引インポートテンプレート.csv"));
+
+        page.WaitForAssertion(() => Assert.StartsWith(L.T("transactions.import_success", 4), page.Find(".mt-2 .text-success").TextContent), Wait);
+        Assert.Empty(page.FindAll(".mt-2 .text-danger"));
+    }
+
+    [Fact]
+    public async Task Template_picked_after_the_amount_gives_a_taxable_owner_the_tax_of_its_rate()
+    {
+        await using var ctx = await PageHost.CreateAsync();
+        var tag = Tag();
+        var (cash, sales) = await TwoAccountsAsync(ctx, tag);
+        var template = new TransactionTemplate { Name = $"軽減{tag}", Description = $"食品{tag}", DebitAccountId = cash.Id, CreditAccountId = sales.Id, TaxRate = 0.08m, IsQualifiedInvoice = false };
+        await QueryAsync(ctx, db => { db.TransactionTemplates.Add(template); return db.SaveChangesAsync(); });
+        Task<int> Taxable(bool taxable) => QueryAsync(ctx, db => db.Users.ExecuteUpdateAsync(u => u.SetProperty(x => x.IsTaxablePerson, taxable)));
+        await Taxable(true);
+        try
+        {
+            var page = ctx.Open("/transactions");
+            page.WaitForAssertion(() => Assert.Contains(page.FindAll(".card-header select option"), o => o.TextContent == template.Name), Wait);
+            page.Find("#amount").Change("5,400");
+            page.Find(".card-header select").Change(template.Id.ToString());
+            page.Find("form").Submit();
+
+            page.WaitForAssertion(() => Assert.NotNull(Row(page, template.Description)), Wait);
+            var saved = await QueryAsync(ctx, db => db.Transactions.SingleAsync(t => t.Description == template.Description));
+            Assert.Equal((0.08m, 400m), (saved.TaxRate, saved.TaxAmount));
+        }
+        finally { await Taxable(false); }
     }
 
     [Fact]
@@ -149,6 +193,7 @@ public class TransactionPageTests
         page.WaitForElement(".modal-footer .btn-danger").Click();
         page.WaitForAssertion(() => Assert.Null(Row(page, edited)), Wait);
         Assert.False(await QueryAsync(ctx, db => db.Transactions.AnyAsync(t => t.Id == entry.Id)));
+        Assert.True(await QueryAsync(ctx, db => db.TransactionHistories.AnyAsync(h => h.ChangeType == "Deleted" && h.Summary!.StartsWith($"ID {entry.Id}:"))));
     }
 
     [Fact]
@@ -177,7 +222,10 @@ public class TransactionPageTests
         var row = SheetRow(page, desc)!.QuerySelector("input")!.Id![..^2];
         PickAccount(page, $"#{row}-2", cash.Name);
         PickAccount(page, $"#{row}-3", sales.Name);
-        Toolbar(page, "入力を反映").Click();
+        // Enter on the amount posts the row once the draft save has caught up with the accounts.
+        for (var i = 0; i < 50 && !await QueryAsync(ctx, db => db.SpreadsheetDraftRows.AnyAsync(d => d.Description == desc && d.CreditAccountId == sales.Id)); i++)
+            await Task.Delay(100);
+        page.Find($"#{row}-4").KeyDown(new KeyboardEventArgs { Key = "Enter" });
         page.WaitForAssertion(() => Assert.Equal("row-saved", SheetRow(page, desc)!.ClassName), Wait);
         var posted = await QueryAsync(ctx, db => db.Transactions.SingleAsync(t => t.Description == desc));
         Assert.Equal((4400m, cash.Id, sales.Id), (posted.Amount, posted.DebitAccountId, posted.CreditAccountId));

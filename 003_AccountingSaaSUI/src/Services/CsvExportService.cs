@@ -176,7 +176,7 @@ public class CsvExportService
         csv.WriteField(report.NetIncome);
         csv.NextRecord();
         csv.WriteField("純資産合計");
-        csv.WriteField(report.TotalEquity);
+        csv.WriteField(report.TotalEquity + report.NetIncome);
         csv.NextRecord();
 
         streamWriter.Flush();

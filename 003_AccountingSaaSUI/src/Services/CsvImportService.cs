@@ -30,6 +30,7 @@ public class CsvImportService
             var config = new CsvConfiguration(CultureInfo.InvariantCulture)
             {
                 HasHeaderRecord = true,
+                AllowComments = true,
                 HeaderValidated = null,
                 MissingFieldFound = null
             };

@@ -155,8 +155,19 @@ public class EtaxExportService
                     }
                 }
             }
+            if (report.BS.Equity != null)
+            {
+                foreach (var equity in report.BS.Equity)
+                {
+                    string? mappedBsEquity = _configService.MapAccountName(equity.AccountName, "BsEquity");
+                    if (!string.IsNullOrEmpty(mappedBsEquity))
+                    {
+                        bsList.Add(new XElement(shotoku + mappedBsEquity, (long)Math.Floor(equity.Amount)));
+                    }
+                }
+            }
             // 負債・資本合計の必須項目
-            bsList.Add(new XElement(shotoku + "KOA2420990", (long)Math.Floor(report.BS.TotalLiabilities + report.BS.TotalEquity)));
+            bsList.Add(new XElement(shotoku + "KOA2420990", (long)Math.Floor(report.BS.TotalLiabilities + report.BS.TotalEquity + report.BS.NetIncome)));
         }
 
         // 決算書情報 (KOA210)

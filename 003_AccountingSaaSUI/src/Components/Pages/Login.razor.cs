@@ -749,7 +749,9 @@ public class Login : ComponentBase, IDisposable
                     // login. Failed or locked-out attempts never reach this line.
                     EmailHistory.AddEmail(Email);
 
-                    Navigation.NavigateTo("/", false, false);
+                    // A page load gives the signed-in pages a new scope, whose context opens the
+                    // user's database instead of the offline one this page's context was made on.
+                    Navigation.NavigateTo("/", true, false);
                     return;
                 }
                 else

@@ -792,10 +792,6 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
                 row.IsPosted = true;
                 row.IsDraft = false;
                 row.HasError = false;
-                // The DraftId is cleared before DeleteDraftRecordAsync runs, so that call finds no
-                // id and skips the database delete. The old draft record is only removed at the
-                // next full persist.
-                row.DraftId = null;
                 this.TransactionHistory.Insert(0, created);
                 // 登録済みになった下書きは下書きテーブルから消す。
                 await DeleteDraftRecordAsync(row);

@@ -562,6 +562,7 @@ public class TransactionSearch : ComponentBase, IDisposable
                 // stale row disappears.
                 if (entity != null)
                 {
+                    await HistoryService.RecordDeletionAsync(entity.Id, entity.Description, entity.Amount);
                     context.Transactions.Remove(entity);
                     await context.SaveChangesAsync();
                 }

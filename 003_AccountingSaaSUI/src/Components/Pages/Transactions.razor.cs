@@ -821,6 +821,7 @@ public class Transactions : ComponentBase, IDisposable
                 if (IsTaxablePerson)
                 {
                     NewTransaction.TaxRate = template.TaxRate;
+                    RecalculateTaxAmount();
                     NewTransaction.IsQualifiedInvoice = template.IsQualifiedInvoice;
                     NewTransaction.InvoiceRegistrationNumber = template.InvoiceRegistrationNumber;
                 }
