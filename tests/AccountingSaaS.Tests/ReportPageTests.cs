@@ -193,7 +193,7 @@ public class ReportPageTests
         Assert.DoesNotContain(doc.Descendants(), e => e.Value == special.Name);
         long Line(string name) => long.Parse(doc.Descendants().Single(e => e.Name.LocalName == name).Value);
         Assert.Equal(merged, Line(code));
-        Assert.Equal((long)report.BS.Equity.Single(e => e.AccountName == "事業主借").Amount, Line("KOA2420080"));
+        Assert.Equal((long)Math.Floor(report.BS.Equity.Single(e => e.AccountName == "事業主借").Amount), Line("KOA2420080"));
         Assert.Equal((long)Math.Floor(report.BS.TotalLiabilities + report.BS.TotalEquity + report.BS.NetIncome), Line("KOA2420990"));
         using var check = ctx.Services.CreateScope();
         var user = await check.ServiceProvider.GetRequiredService<ApplicationDbContext>().Users.AsNoTracking().SingleAsync(u => u.Id == UserId(ctx));
