@@ -263,7 +263,7 @@ public class AccountAutocomplete : ComponentBase
             Console.WriteLine("Error calculating dropdown position: " + ex.Message);
             // If the JS call fails the list is placed just under the input within its container,
             // as position: absolute would place it.
-            DropdownStyle = "top: 100%; left: 0; right: 0;"; // Fallback
+            DropdownStyle = "position: absolute; top: 100%; left: 0; right: 0;"; // Fallback
         }
     }
 
