@@ -366,9 +366,10 @@ namespace AccountingSaaS.UI.Components.Pages.Apportionment
         {
             if (PreviewAdjustments != null)
             {
-                await ApportionmentService.PostAdjustmentsAsync(PreviewAdjustments);
+                var adjustments = PreviewAdjustments;
                 PreviewAdjustments = null;
                 IsCalculated = false;
+                await ApportionmentService.PostAdjustmentsAsync(adjustments);
                 // forceLoad false keeps the navigation inside the running app; replace false adds
                 // a history entry, so Back returns to this page.
                 Navigation.NavigateTo("/transactions",forceLoad:false,replace:false);
