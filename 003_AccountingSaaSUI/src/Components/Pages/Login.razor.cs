@@ -779,10 +779,12 @@ public class Login : ComponentBase, IDisposable
             }
             catch (Exception ex)
             {
-                // An exception counts as a failed attempt as well, so repeated errors also move
-                // the email toward lockout. The tuple that comes back is ignored, so no lockout
-                // message is shown on this path.
-                RateLimiter.RecordFailedAttempt(Email);
+                // An exception raised before the login succeeds counts as a failed attempt as well,
+                // so repeated errors also move the email toward lockout. The tuple that comes back
+                // is ignored, so no lockout message is shown on this path.
+                if (!IsSyncing)
+                    RateLimiter.RecordFailedAttempt(Email);
+                IsSyncing = false;
                 
                 ErrorMessage = $"ログインエラー: {ex.Message}";
             }
