@@ -36,6 +36,7 @@ public class Reports : ComponentBase, IDisposable
     private HealthCheckResult? HealthCheck;
     private WaterfallData? WaterfallData;
     private bool _chartsReady; // 初期レンダーで両チャートを描画済みかのフラグ
+    private bool _dataLoaded; // 初期データの読み込みが完了したかのフラグ
 
     /// <summary>
     /// Every OpenElement must be matched by a CloseElement in the same branch. A missing close
@@ -1486,6 +1487,7 @@ public class Reports : ComponentBase, IDisposable
         GrowthIndicators = await DataService.GetGrowthIndicatorsAsync();
         HealthCheck = await DataService.GetHealthCheckAsync();
         WaterfallData = await DataService.GetWaterfallDataAsync();
+        _dataLoaded = true;
     }
 
     /// <summary>
@@ -1565,13 +1567,13 @@ public class Reports : ComponentBase, IDisposable
     {
         // While comparison is on, the charts and popovers are redrawn after every render, not just
         // the first. Every StateHasChanged then triggers JS interop calls.
-        if (firstRender || ShowComparison) // Re-render if toggled
+        if (firstRender || ShowComparison || (_dataLoaded && !_chartsReady)) // Re-render if toggled or data just loaded
         {
             await RenderChart(silent: !firstRender);
             await RenderWaterfallChart(silent: !firstRender);
             // The flag is set only after both charts are drawn. Live refresh checks it before
             // redrawing.
-            if (firstRender) _chartsReady = true;
+            if (_dataLoaded) _chartsReady = true;
             // Popovers are recreated after render because Bootstrap binds to DOM elements that
             // Blazor may have replaced.
             await RefreshPopoversAsync();
