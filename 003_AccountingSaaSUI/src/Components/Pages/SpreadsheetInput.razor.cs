@@ -319,6 +319,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
             builder.AddAttribute(118, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => ParseAmount(row, e.Value?.ToString())));
             builder.AddAttribute(119, "onkeydown", EventCallback.Factory.Create<KeyboardEventArgs>(this, e => HandleKeyDown(e, rowIndex, 4)));
             builder.AddAttribute(120, "id", $"cell-{rowIndex}-4");
+            builder.AddAttribute(134, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => row.AmountInput = e.Value?.ToString()));
             builder.CloseElement();
             builder.CloseElement();
 
@@ -615,6 +616,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
     private void ParseAmount(InputRow row, string? input)
     {
         if (row.IsPosted) return;
+        row.AmountInput = null;
         row.Amount = null;
         // Commas are removed before parsing, so "1,100" becomes 1100. Input that cannot be parsed
         // leaves Amount null.
@@ -660,6 +662,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
             }
             else
             {
+                if (Rows[rowIndex].AmountInput is { } typed) ParseAmount(Rows[rowIndex], typed);
                 await SaveRowAsync(Rows[rowIndex]);
                 if (rowIndex == Rows.Count - 1) AddNewRow();
                 await FocusCell(rowIndex + 1, 0);
@@ -685,6 +688,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
         row.DebitAccountId = prev.DebitAccountId;
         row.CreditAccountId = prev.CreditAccountId;
         row.Amount = prev.Amount;
+        row.AmountInput = null;
         row.TaxRate = prev.TaxRate;
         row.IsQualifiedInvoice = prev.IsQualifiedInvoice;
         row.InvoiceRegistrationNumber = prev.InvoiceRegistrationNumber;
@@ -1046,6 +1050,8 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
         public int? DebitAccountId { get; set; }
         public int? CreditAccountId { get; set; }
         public decimal? Amount { get; set; }
+        /// <summary>金額セルに入力中でまだ反映されていない文字列（null=なし）。</summary>
+        public string? AmountInput { get; set; }
         /// <summary>
         /// Rows created by AddNewRow override this default based on the user's taxable status.
         /// </summary>
