@@ -185,8 +185,9 @@ public partial class BlueReturn
             using var streamRef = new DotNetStreamReference(stream);
             await JSRuntime.InvokeVoidAsync("downloadFileFromStream", fileName, streamRef);
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            await JSRuntime.InvokeVoidAsync("alert", $"e-Taxファイルの出力に失敗しました: {ex.Message}");
         }
     }
 }
