@@ -459,13 +459,13 @@ public class TransactionSearch : ComponentBase, IDisposable
     }
 
     // Enterキーで検索
-    private void HandleKeyUp(KeyboardEventArgs e)
+    private async Task HandleKeyUp(KeyboardEventArgs e)
     {
         if (e.Key == "Enter")
         {
-            // This call is not awaited, because the handler returns void. Errors are still caught
-            // inside SearchTransactions.
-            SearchTransactions();
+            // Awaited, so the page re-renders once the search finishes. Errors are caught inside
+            // SearchTransactions.
+            await SearchTransactions();
         }
     }
 
