@@ -542,9 +542,9 @@ public class TransactionTemplateModal : ComponentBase
             {
                 EditingTemplate.CreatedAt = DateTime.Now;
                 EditingTemplate.UpdatedAt = DateTime.Now;
-                // Places the new template after the loaded ones. For example, with 3 templates
-                // loaded it gets SortOrder 3.
-                EditingTemplate.SortOrder = Templates.Count;
+                // Places the new template after the loaded ones. For example, if the highest
+                // loaded SortOrder is 3 it gets SortOrder 4.
+                EditingTemplate.SortOrder = Templates.Select(t => t.SortOrder).DefaultIfEmpty(-1).Max() + 1;
                 context.TransactionTemplates.Add(EditingTemplate);
             }
             else
