@@ -18,7 +18,7 @@ public class ApplicationUser : IdentityUser
     public string Address { get; set; } = string.Empty;
     // 住所
 
-    public string PhoneNumber { get; set; } = string.Empty;
+    public new string PhoneNumber { get => base.PhoneNumber ?? string.Empty; set => base.PhoneNumber = value; }
     // 電話番号
 
     // ==============================
