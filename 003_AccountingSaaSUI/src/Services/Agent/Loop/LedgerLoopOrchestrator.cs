@@ -213,7 +213,7 @@ public sealed class LedgerLoopOrchestrator
             caseRec.NextAction = "get_commit_result";
             caseRec.NextActor = "system";
             _store.SaveCase(caseRec);
-            return await ReconcileAsync(req.TenantId, req.LedgerId, req.CommitIdempotencyKey, intent.IntentId, applyProjection: true, req.DraftContent, ct);
+            return await ReconcileAsync(req.TenantId, req.LedgerId, req.CommitIdempotencyKey, intent.IntentId, applyProjection: !req.SkipLocalProjection, req.DraftContent, ct);
         }
 
         if (!commit.Success || commit.Status != "succeeded")
