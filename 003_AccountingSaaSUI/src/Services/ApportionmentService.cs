@@ -89,11 +89,17 @@ namespace AccountingSaaS.UI.Services
                     .SumAsync(t => t.Amount);
 
                 var totalCredit = await context.Transactions
-                    .Where(t => t.Date >= startDate.Date && t.Date < endDate.Date.AddDays(1) && t.CreditAccountId == rule.AccountId)
+                    .Where(t => t.Date >= startDate.Date && t.Date < endDate.Date.AddDays(1) && t.CreditAccountId == rule.AccountId
+                        && !(t.Type == TransactionType.Adjustment && t.DebitAccountId == drawingsAccount.Id))
                     .SumAsync(t => t.Amount);
 
-                // Net debit balance for the year; credit entries reduce it, including adjustments
-                // already posted for that year.
+                var alreadyPosted = await context.Transactions
+                    .Where(t => t.Date >= startDate.Date && t.Date < endDate.Date.AddDays(1) && t.CreditAccountId == rule.AccountId
+                        && t.Type == TransactionType.Adjustment && t.DebitAccountId == drawingsAccount.Id)
+                    .SumAsync(t => t.Amount);
+
+                // Net debit balance for the year; credit entries reduce it, except transfers to
+                // drawings already posted for that year, which are deducted from the share below.
                 var balance = totalDebit - totalCredit;
 
                 // Zero or credit balances yield no transfer, so the private share is never
@@ -103,7 +109,7 @@ namespace AccountingSaaS.UI.Services
                 var personalRatio = 100 - rule.BusinessRatio;
                 // Floored to whole units, e.g. balance 12345 at BusinessRatio 70 gives 30% and
                 // 3703.5 floored to 3703.
-                var personalExpense = Math.Floor(balance * (personalRatio / 100m));
+                var personalExpense = Math.Floor(balance * (personalRatio / 100m)) - alreadyPosted;
 
                 // Skips tiny balances whose private share floors to zero.
                 if (personalExpense > 0)
