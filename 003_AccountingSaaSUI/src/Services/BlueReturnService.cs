@@ -103,11 +103,11 @@ public class BlueReturnService
         for (int i = 1; i <= 12; i++)
         {
             DateTime monthStart = new DateTime(year, i, 1);
-            // monthEnd is the last day at 00:00, so with the <= test, a transaction stamped later
-            // on that last day is left out of every month.
-            DateTime monthEnd = monthStart.AddMonths(1).AddDays(-1);
+            // monthEnd is midnight of the next month's first day and is excluded, so a transaction
+            // stamped later on the last day stays in its month.
+            DateTime monthEnd = monthStart.AddMonths(1);
 
-            var monthTransactions = transactions.Where(t => t.Date >= monthStart && t.Date <= monthEnd).ToList();
+            var monthTransactions = transactions.Where(t => t.Date >= monthStart && t.Date < monthEnd).ToList();
 
             decimal sales = 0, purchases = 0;
             foreach (var tr in monthTransactions)
