@@ -529,6 +529,8 @@ public class CloudBackupService : IDisposable
             
             // ★復元に成功したらブロック解除
             _uploadBlockedDueToConflict = false;
+            var restoredCheck = await CheckUpdateAsync(userId, token, password);
+            if (restoredCheck.Success) _lastSyncedHash = restoredCheck.FileHash;
 
             return (true, "Restore successful");
         }
