@@ -736,7 +736,9 @@ public class DataService
         // Thresholds: under 3 months is Critical, 3 up to 6 months is Warning, and 6 months or
         // more is Safe. For example, a cash balance of 1,200,000 against monthly spending of
         // 300,000 gives 4 months, which is Warning.
-        if (result.RunwayMonths < 3)
+        if (avgExpense <= 0 && cashBalance > 0)
+            result.AlertLevel = CashRunwayAlertLevel.Safe;
+        else if (result.RunwayMonths < 3)
             result.AlertLevel = CashRunwayAlertLevel.Critical;
         else if (result.RunwayMonths < 6)
             result.AlertLevel = CashRunwayAlertLevel.Warning;
