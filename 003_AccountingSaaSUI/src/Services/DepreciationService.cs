@@ -28,6 +28,11 @@ public class DepreciationService
         // 取得日が対象年度より後の場合は計算しない
         if (asset.AcquisitionDate > targetDate) return 0;
 
+        // 耐用年数（月数）を経過した年度は計算しない。取得月から数えるので、年の途中で取得した資産は
+        // 耐用年数の翌年に残りの月数だけ償却する。
+        var monthsBeforeYear = (year - asset.AcquisitionDate.Year) * 12 - (asset.AcquisitionDate.Month - 1);
+        if (monthsBeforeYear >= asset.UsefulLife * 12) return 0;
+
         // あとどのくらい償却できるか (取得価額 - 減価償却累計額)
         // 備忘価額 1円を考慮
         var remainingToDepreciate = asset.AcquisitionCost - asset.AccumulatedDepreciation;
@@ -51,6 +56,7 @@ public class DepreciationService
         {
             months = 0;
         }
+        months = Math.Min(months, asset.UsefulLife * 12 - monthsBeforeYear);
 
         // 月割計算（事業専用割合を掛ける）
         var actualDepreciation = Math.Floor(Math.Floor(annualDepreciation * months / 12m) * asset.BusinessRatio);
