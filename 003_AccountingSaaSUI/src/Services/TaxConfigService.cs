@@ -339,9 +339,9 @@ public class TaxConfigService
             var end = string.IsNullOrEmpty(measure.EndDate) ? DateTime.MaxValue : 
                      (DateTime.TryParse(measure.EndDate, out var e) ? e : DateTime.MaxValue);
             
-            // The end date parses to midnight, so a transaction later on the last day with a time
-            // part falls outside the period.
-            if (transactionDate >= start && transactionDate <= end)
+            // The end date parses to midnight, so only the transaction's calendar date is compared
+            // with it, keeping the whole last day inside the period.
+            if (transactionDate >= start && transactionDate.Date <= end)
                 return measure.CreditRatio;
         }
 
