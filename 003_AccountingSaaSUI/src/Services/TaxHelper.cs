@@ -176,7 +176,8 @@ public static class TaxHelper
             || accountName.Contains("仮受", StringComparison.OrdinalIgnoreCase)
             || accountName.Contains("借入", StringComparison.OrdinalIgnoreCase)
             || accountName.Contains("負債", StringComparison.OrdinalIgnoreCase)
-            || accountName.Contains("引当金", StringComparison.OrdinalIgnoreCase))
+            || (accountName.Contains("引当金", StringComparison.OrdinalIgnoreCase)
+                && !accountName.Contains("繰入", StringComparison.OrdinalIgnoreCase)))
             return AccountType.Liability;
 
         // 資本
