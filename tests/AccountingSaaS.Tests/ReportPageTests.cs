@@ -265,6 +265,32 @@ public class ReportPageTests
         var posted = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().Transactions.Include(t => t.Batch).Include(t => t.DebitAccount)
             .SingleAsync(t => t.CreditAccountId == phone.Id && t.Type == TransactionType.Adjustment);
         Assert.Equal((3000m, "事業主貸", "Apportionment", new DateTime(DateTime.Today.Year, 12, 31)), (posted.Amount, posted.DebitAccount!.Name, posted.Batch!.Type, posted.Date));
+
+        // Calculated again for the same year, the posted transfer leaves nothing more to move.
+        ctx.Services.GetRequiredService<NavigationManager>().NavigateTo("/apportionment");
+        r.WaitForElement($"form select option[value='{phone.Id}']");
+        await Click(r, "計算・プレビュー");
+        Assert.DoesNotContain(r.FindAll("tbody tr"), tr => tr.TextContent.Contains(phone.Name));
+    }
+
+    [Fact]
+    public async Task Depreciation_ends_with_the_useful_life_counted_in_months_from_acquisition()
+    {
+        await using var ctx = await PageHost.CreateAsync();
+        var tag = Tag();
+        using var scope = ctx.Services.CreateScope();
+        var db = scope.ServiceProvider.GetRequiredService<ApplicationDbContext>();
+        // Years that no other test posts or reads up to.
+        db.FixedAssets.Add(new FixedAsset { Name = $"半分{tag}", AcquisitionDate = new DateTime(2012, 1, 1), AcquisitionCost = 120000m, UsefulLife = 2, BusinessRatio = 0.5m });
+        db.FixedAssets.Add(new FixedAsset { Name = $"十月{tag}", AcquisitionDate = new DateTime(2012, 10, 1), AcquisitionCost = 120000m, UsefulLife = 2, BusinessRatio = 1m });
+        await db.SaveChangesAsync();
+
+        await scope.ServiceProvider.GetRequiredService<DepreciationService>().PostDepreciationEntriesAsync(new List<int> { 2012, 2013, 2014, 2015 });
+
+        Task<decimal[]> Posted(string name) =>
+            db.Transactions.Where(t => t.Description == $"減価償却費計上: {name}{tag}").OrderBy(t => t.Date).Select(t => t.Amount).ToArrayAsync();
+        Assert.Equal([30000m, 30000m], await Posted("半分"));
+        Assert.Equal([15000m, 60000m, 44999m], await Posted("十月"));
     }
 
     [Fact]

@@ -225,10 +225,12 @@ public class TransactionPageTests
         // Enter on the amount posts the row once the draft save has caught up with the accounts.
         for (var i = 0; i < 50 && !await QueryAsync(ctx, db => db.SpreadsheetDraftRows.AnyAsync(d => d.Description == desc && d.CreditAccountId == sales.Id)); i++)
             await Task.Delay(100);
+        // The amount typed last is posted, though Enter comes before its change event.
+        page.Find($"#{row}-4").Input("5,500");
         page.Find($"#{row}-4").KeyDown(new KeyboardEventArgs { Key = "Enter" });
         page.WaitForAssertion(() => Assert.Equal("row-saved", SheetRow(page, desc)!.ClassName), Wait);
         var posted = await QueryAsync(ctx, db => db.Transactions.SingleAsync(t => t.Description == desc));
-        Assert.Equal((4400m, cash.Id, sales.Id), (posted.Amount, posted.DebitAccountId, posted.CreditAccountId));
+        Assert.Equal((5500m, cash.Id, sales.Id), (posted.Amount, posted.DebitAccountId, posted.CreditAccountId));
         Assert.False(await QueryAsync(ctx, db => db.SpreadsheetDraftRows.AnyAsync(d => d.Description == desc)));
 
         SheetRow(page, desc)!.QuerySelector("button.btn-outline-danger")!.Click();
