@@ -419,8 +419,7 @@ public class LocalAgentApiServer
                 if (string.IsNullOrEmpty(run.CommitIdempotencyKey))
                     run.CommitIdempotencyKey = LedgerLoopOrchestrator.NewUlidPrefixed("commit_");
 
-                var result = await orch.RunHappyPathAsync(run);
-                return LoopHttpResult.From(result);
+                return LoopHttpResult.From(await orch.RunHappyPathAsync(run));
             });
         });
 
@@ -469,14 +468,13 @@ public class LocalAgentApiServer
 
                 // A missing tenant or ledger defaults to "t_local" or "l_local", and
                 // ApplyProjection defaults to true.
-                var r = await orch.ReconcileAsync(
+                return LoopHttpResult.From(await orch.ReconcileAsync(
                     body.TenantId ?? "t_local",
                     body.LedgerId ?? "l_local",
                     body.CommitIdempotencyKey!,
                     body.IntentId!,
                     body.ApplyProjection ?? true,
-                    draft);
-                return LoopHttpResult.From(r);
+                    draft));
             });
         });
 

@@ -249,14 +249,10 @@ public static class TelvotoMcpTools
         [Description("終了日 YYYY-MM-DD（省略時は今日）")] string? endDate = null) =>
         Safe(async () =>
         {
-            DateTime? start = null;
-            DateTime? end = null;
-            if (McpDateParser.TryParseOptional(startDate, out var startParsed) is { } startErr)
+            if (McpDateParser.TryParseOptional(startDate, out var start) is { } startErr)
                 return startErr;
-            if (McpDateParser.TryParseOptional(endDate, out var endParsed) is { } endErr)
+            if (McpDateParser.TryParseOptional(endDate, out var end) is { } endErr)
                 return endErr;
-            start = startParsed;
-            end = endParsed;
             return await agent.GetManagementIndicatorsAsync(start, end);
         });
 

@@ -117,8 +117,7 @@ public static class AgentSchemaPatcher
                 if (reader.GetString(1) != "TransactionId")
                     continue;
 
-                var notNull = reader.GetInt32(3) != 0;
-                return !notNull;
+                return reader.GetInt32(3) == 0;
             }
 
             // A missing table or column also counts as nullable, so no rebuild is attempted.

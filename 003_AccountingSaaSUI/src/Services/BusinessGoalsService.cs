@@ -276,14 +276,11 @@ public class BusinessGoalsService
         switch (metric)
         {
             case "revenue":
-                var pl = await _dataService.GetProfitAndLossAsync(start, end);
-                return pl.TotalRevenue;
+                return (await _dataService.GetProfitAndLossAsync(start, end)).TotalRevenue;
             case "expense":
-                var pl2 = await _dataService.GetProfitAndLossAsync(start, end);
-                return pl2.TotalExpense;
+                return (await _dataService.GetProfitAndLossAsync(start, end)).TotalExpense;
             case "net_income":
-                var pl3 = await _dataService.GetProfitAndLossAsync(start, end);
-                return pl3.NetIncome;
+                return (await _dataService.GetProfitAndLossAsync(start, end)).NetIncome;
             case "cash_balance":
                 return await _dataService.GetCashBalanceAsync();
             case "account_balance":

@@ -58,8 +58,7 @@ public class CsvImportService
 
                 // The parser's row number counts the header line, so the first data row is
                 // reported as 2. The row number is only used in error messages.
-                var row = csv.Context?.Parser?.Row;
-                var rowIndex = row.GetValueOrDefault();
+                var rowIndex = csv.Context?.Parser?.Row ?? 0;
                 
                 // Validation
                 if (string.IsNullOrWhiteSpace(record.Date) || string.IsNullOrWhiteSpace(record.Amount))

@@ -66,10 +66,8 @@ public class EtaxExportService
             if (freeCount < maxFreeLimit)
             {
                 int freeIdx = freeCount + 1;
-                long freeAmt = kvp.Value;
-                
                 freeList.Add(new XElement(shotoku + $"KOA212{(900 + freeIdx):D4}", kvp.Key));
-                freeList.Add(new XElement(shotoku + $"KOA212{(910 + freeIdx):D4}", freeAmt));
+                freeList.Add(new XElement(shotoku + $"KOA212{(910 + freeIdx):D4}", kvp.Value));
                 freeCount++;
             }
             else
@@ -82,10 +80,9 @@ public class EtaxExportService
         // 上限超過分が発生した場合は雑費に集約する
         if (overlimitMiscTotal > 0)
         {
-            long combinedMisc = overlimitMiscTotal;
             string miscCode = _configService.MapAccountName("雑費", "Expenses") ?? "KOA2120000";
             if (!categoryTotals.ContainsKey(miscCode)) categoryTotals[miscCode] = 0;
-            categoryTotals[miscCode] += combinedMisc;
+            categoryTotals[miscCode] += overlimitMiscTotal;
         }
 
         var detailList = new List<XElement>();

@@ -904,8 +904,7 @@ namespace AccountingSaaS.UI.Components.Pages
 
         private string GetYearButtonClass(int offset)
         {
-            int currentFiscalYear = GetCurrentFiscalYear();
-            int targetYear = currentFiscalYear + offset;
+            int targetYear = GetCurrentFiscalYear() + offset;
             
             var targetStart = new DateTime(targetYear, FiscalYearStartMonth, 1);
             // A fiscal year ends the day before the same start one year later. Example: start 1
@@ -941,8 +940,7 @@ namespace AccountingSaaS.UI.Components.Pages
         
         private void SetFiscalYear(int offset)
         {
-            int currentFiscalYear = GetCurrentFiscalYear();
-            int targetYear = currentFiscalYear + offset;
+            int targetYear = GetCurrentFiscalYear() + offset;
 
             // FiscalYearStartMonth must be 1 to 12 here, or the DateTime constructor throws;
             // callers clamp it before this point.

@@ -383,10 +383,9 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
     /// <summary>このページへ遷移したらユーザー設定（税区分等）を再読込して反映。</summary>
     private void OnLocationChanged(object? sender, Microsoft.AspNetCore.Components.Routing.LocationChangedEventArgs e)
     {
-        var path = e.Location;
         // Responds only to navigation to this page and reloads the tax flags, because settings may
         // have changed elsewhere.
-        if (!path.Contains("spreadsheet-input", StringComparison.OrdinalIgnoreCase))
+        if (!e.Location.Contains("spreadsheet-input", StringComparison.OrdinalIgnoreCase))
             return;
         _ = InvokeAsync(async () =>
         {

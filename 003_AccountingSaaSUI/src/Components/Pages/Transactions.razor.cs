@@ -840,8 +840,7 @@ public class Transactions : ComponentBase, IDisposable
     {
         if (AmountInput.HasValue && NewTransaction.TaxRate > 0)
         {
-            var taxAmount = AmountInput.Value * NewTransaction.TaxRate / (1 + NewTransaction.TaxRate);
-            NewTransaction.TaxAmount = Math.Floor(taxAmount);
+            NewTransaction.TaxAmount = Math.Floor(AmountInput.Value * NewTransaction.TaxRate / (1 + NewTransaction.TaxRate));
         }
         else
         {

@@ -152,10 +152,9 @@ public partial class TransactionEditModal
         // typed tax is overwritten.
         if (AmountInput.HasValue && EditingTransaction.TaxRate > 0)
         {
-            var amount = AmountInput.Value;
             // Backs the tax out of a tax-inclusive amount and rounds down to whole units: 1100 at
             // rate 0.10 gives floor(1100*0.10/1.10) = 100; 1000 at 0.08 gives floor(74.07) = 74.
-            var taxAmount = Math.Floor(amount * EditingTransaction.TaxRate / (1 + EditingTransaction.TaxRate));
+            var taxAmount = Math.Floor(AmountInput.Value * EditingTransaction.TaxRate / (1 + EditingTransaction.TaxRate));
             TaxAmountInput = taxAmount;
             EditingTransaction.TaxAmount = taxAmount;
         }

@@ -613,8 +613,7 @@ public class TransactionTemplateModal : ComponentBase
         var index = Templates.IndexOf(template);
         if (index <= 0) return;
         
-        var prev = Templates[index - 1];
-        await SwapOrder(template, prev);
+        await SwapOrder(template, Templates[index - 1]);
     }
     
     private async Task MoveDown(TransactionTemplate template)
@@ -623,8 +622,7 @@ public class TransactionTemplateModal : ComponentBase
         // This rejects both a missing row (-1) and the last row, which has no next neighbour.
         if (index < 0 || index >= Templates.Count - 1) return;
         
-        var next = Templates[index + 1];
-        await SwapOrder(template, next);
+        await SwapOrder(template, Templates[index + 1]);
     }
     
     /// <summary>

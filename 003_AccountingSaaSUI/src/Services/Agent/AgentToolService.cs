@@ -221,11 +221,7 @@ public class AgentToolService
 
         // The command service returns a tuple of success, message, warnings and the created
         // entity. "Agent" is the actor recorded for the change.
-        var createResult = await _transactionCommands.CreateAsync(transaction, "Agent");
-        var success = createResult.Item1;
-        var message = createResult.Item2;
-        var validationWarnings = createResult.Item3;
-        var created = createResult.Item4;
+        var (success, message, validationWarnings, created) = await _transactionCommands.CreateAsync(transaction, "Agent");
 
         // Validation warnings are returned on failure too, so the caller can correct the fields.
         if (!success)
@@ -274,10 +270,7 @@ public class AgentToolService
             InvoiceRegistrationNumber = request.InvoiceRegistrationNumber
         };
 
-        var updateResult = await _transactionCommands.UpdateAsync(transaction, "Agent");
-        var success = updateResult.Item1;
-        var message = updateResult.Item2;
-        var validationWarnings = updateResult.Item3;
+        var (success, message, validationWarnings) = await _transactionCommands.UpdateAsync(transaction, "Agent");
 
         if (!success)
         {
@@ -311,9 +304,7 @@ public class AgentToolService
             return Fail("有効なIDが必要です。", "INVALID_TRANSACTION_ID", new { TransactionId = id }, "削除対象の仕訳ID(正の整数)を指定してください。");
         }
 
-        var deleteResult = await _transactionCommands.DeleteAsync(id, "Agent");
-        var success = deleteResult.Item1;
-        var message = deleteResult.Item2;
+        var (success, message) = await _transactionCommands.DeleteAsync(id, "Agent");
 
         if (!success)
         {
@@ -339,11 +330,7 @@ public class AgentToolService
             return Fail("アップロードには confirm=true が必要です。内容を確認して再度実行してください。", "CONFIRMATION_REQUIRED", suggestedAction: "内容を確認の上、confirm=true を指定して再実行してください。");
         }
 
-        var fileResult = AgentSecureReceiptReader.TryRead(request.FilePath, request.Base64Content, request.Filename);
-        var ok = fileResult.Item1;
-        var err = fileResult.Item2;
-        var bytes = fileResult.Item3;
-        var actualFilename = fileResult.Item4;
+        var (ok, err, bytes, actualFilename) = AgentSecureReceiptReader.TryRead(request.FilePath, request.Base64Content, request.Filename);
 
         // A reader success with null bytes is also treated as failure. The error details report
         // only whether each input was supplied, never the path or content.
@@ -794,9 +781,7 @@ public class AgentToolService
             return null;
         }
 
-        var prop = data.GetType().GetProperty("Id");
-        var value = prop?.GetValue(data);
-        return value is int id ? id : null;
+        return data.GetType().GetProperty("Id")?.GetValue(data) is int id ? id : null;
     }
 
     /// <summary>

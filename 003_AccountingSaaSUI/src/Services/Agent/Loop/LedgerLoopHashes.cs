@@ -27,7 +27,7 @@ public static class LedgerLoopHashes
         // A blank registration number is passed on as null rather than as an empty string.
         // Surrounding whitespace never changes the hash.
         var invoice = string.IsNullOrWhiteSpace(d.InvoiceRegistrationNumber)
-            ? (string?)null
+            ? null
             : CanonicalJson.Str(d.InvoiceRegistrationNumber.Trim());
         var obj = CanonicalJson.Object(
             ("schemaVersion", CanonicalJson.Str(DraftContentSchema)),
