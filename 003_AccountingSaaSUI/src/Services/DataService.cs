@@ -539,7 +539,7 @@ public class DataService
             .ToList();
     }
 
-    // --- Phase 2: Advanced Features ---
+    // --- Advanced Features ---
 
     /// <summary>
     /// デバッグ情報を取得（仕訳の総数と指定期間内の件数）

@@ -109,7 +109,7 @@ public class ReceiptUploader : ComponentBase
                 }
             }
 
-            // The read limit of 30 * 1024 * 1024 = 31,457,520 bytes applies to the converted or
+            // The read limit of 30 * 1024 * 1024 = 31,457,280 bytes applies to the converted or
             // original stream; a larger stream fails the read and ends in the catch below.
             using var stream = uploadFile.OpenReadStream(30 * 1024 * 1024); // 30MB
             // Only the parameter-supplied TransactionId is passed, and it may be null for an

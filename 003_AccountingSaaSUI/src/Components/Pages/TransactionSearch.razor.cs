@@ -11,11 +11,11 @@ using Microsoft.Extensions.DependencyInjection;
 namespace AccountingSaaS.UI.Components.Pages;
 
 /// <summary>
-/// 取引検索ページ (Phase 1)。
+/// 取引検索ページ。
 ///
 /// 仕訳帳 (/journal) は「指定期間・指定科目の取引を帳票化する」画面で、各行には
 /// 元の取引情報が残らない。一方、取引の編集・削除は Dashboard の「直近の取引一覧」
-/// からしか行えなかった。このページは refactor handoff (§9.1 案B) に従い、
+/// からしか行えなかった。このページは
 /// 取引を入口とした検索画面を提供し、結果の各行から対象取引を編集・削除
 /// できるようにする。
 ///
@@ -42,7 +42,7 @@ public class TransactionSearch : ComponentBase, IDisposable
 
     private string LoadError = "";
 
-    // ----- ページング (refactor stage10) -----
+    // ----- ページング -----
     // 取引は大量に溜まるため、全件を一度に描画せず DB 側で Skip/Take する。
     // 表示件数はデフォルト 50 件で、前へ/次への移動を備える。
     private int CurrentPage = 1;
@@ -304,7 +304,7 @@ public class TransactionSearch : ComponentBase, IDisposable
 
     protected override async Task OnInitializedAsync()
     {
-        // Live refresh (handoff v24 §3 / UiDataRefreshService): transactions saved or
+        // Live refresh (UiDataRefreshService): transactions saved or
         // corrected elsewhere (AI entry form, OCR receipt, notification reply) show up
         // in this list without a manual reload.
         DataRefresh.OnRefreshRequested += OnDataRefreshRequested;
