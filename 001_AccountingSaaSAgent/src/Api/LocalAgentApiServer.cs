@@ -207,9 +207,9 @@ public class LocalAgentApiServer
 
         app.MapGet("/api/reports/balance-sheet", async (string? asOfDate) =>
         {
-            var parsed = McpDateParser.TryParseRequired(asOfDate, "asOfDate", out var date);
-            if (parsed != null)
-                return JsonError(400, parsed.Error!);
+            var dateErr = McpDateParser.TryParseRequired(asOfDate, "asOfDate", out var date);
+            if (dateErr != null)
+                return JsonError(400, dateErr.Error!);
             return await Execute(a => a.GetBalanceSheetAsync(date));
         });
 
@@ -409,15 +409,15 @@ public class LocalAgentApiServer
                 if (string.IsNullOrEmpty(run.SourceSnapshotHash))
                     run.SourceSnapshotHash = CanonicalJson.Sha256OfRawBytes(run.ReceiptBytes);
                 if (string.IsNullOrEmpty(run.CaseId))
-                    run.CaseId = LedgerLoopOrchestrator.NewUlidPrefixed("case_");
+                    run.CaseId = LedgerLoopOrchestrator.NewPrefixedId("case_");
                 if (string.IsNullOrEmpty(run.DraftId))
-                    run.DraftId = LedgerLoopOrchestrator.NewUlidPrefixed("d_");
+                    run.DraftId = LedgerLoopOrchestrator.NewPrefixedId("d_");
                 if (string.IsNullOrEmpty(run.ApproveIdempotencyKey))
-                    run.ApproveIdempotencyKey = LedgerLoopOrchestrator.NewUlidPrefixed("approve_");
+                    run.ApproveIdempotencyKey = LedgerLoopOrchestrator.NewPrefixedId("approve_");
                 if (string.IsNullOrEmpty(run.StageIdempotencyKey))
-                    run.StageIdempotencyKey = LedgerLoopOrchestrator.NewUlidPrefixed("stage_");
+                    run.StageIdempotencyKey = LedgerLoopOrchestrator.NewPrefixedId("stage_");
                 if (string.IsNullOrEmpty(run.CommitIdempotencyKey))
-                    run.CommitIdempotencyKey = LedgerLoopOrchestrator.NewUlidPrefixed("commit_");
+                    run.CommitIdempotencyKey = LedgerLoopOrchestrator.NewPrefixedId("commit_");
 
                 return LoopHttpResult.From(await orch.RunHappyPathAsync(run));
             });

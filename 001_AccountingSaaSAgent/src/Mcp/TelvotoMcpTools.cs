@@ -407,12 +407,12 @@ public static class TelvotoMcpTools
             {
                 TenantId = tenantId,
                 LedgerId = ledgerId,
-                CaseId = LedgerLoopOrchestrator.NewUlidPrefixed("case_"),
-                DraftId = LedgerLoopOrchestrator.NewUlidPrefixed("d_"),
-                ApproveIdempotencyKey = LedgerLoopOrchestrator.NewUlidPrefixed("approve_"),
-                StageIdempotencyKey = LedgerLoopOrchestrator.NewUlidPrefixed("stage_"),
+                CaseId = LedgerLoopOrchestrator.NewPrefixedId("case_"),
+                DraftId = LedgerLoopOrchestrator.NewPrefixedId("d_"),
+                ApproveIdempotencyKey = LedgerLoopOrchestrator.NewPrefixedId("approve_"),
+                StageIdempotencyKey = LedgerLoopOrchestrator.NewPrefixedId("stage_"),
                 CommitIdempotencyKey = string.IsNullOrWhiteSpace(commitIdempotencyKey)
-                    ? LedgerLoopOrchestrator.NewUlidPrefixed("commit_")
+                    ? LedgerLoopOrchestrator.NewPrefixedId("commit_")
                     : commitIdempotencyKey,
                 DraftContent = draftInput,
                 Walkthrough = wt,

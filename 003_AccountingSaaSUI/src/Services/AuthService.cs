@@ -142,7 +142,7 @@ public class AuthService
                     // The permission map is passed to the caller as a JSON string, for example
                     // {"reports":true}. When the response has no permissions, an empty string is
                     // passed instead of "{}".
-                    string rolesJson = result.Permissions != null ? System.Text.Json.JsonSerializer.Serialize(result.Permissions) : "";
+                    string permissionsJson = result.Permissions != null ? System.Text.Json.JsonSerializer.Serialize(result.Permissions) : "";
                     DateTime? dtExpires = null;
                     if (!string.IsNullOrEmpty(result.PlanExpiresAt) && DateTime.TryParse(result.PlanExpiresAt, out var dt))
                         dtExpires = dt;
@@ -150,7 +150,7 @@ public class AuthService
                     // Any null field from the server is replaced with a default: role OWNER, plan
                     // FREE, and "" for token and id. The encryption key is passed through
                     // unchanged and may be null.
-                    return (true, result.Token ?? "", result.UserId?.ToString() ?? "", result.Role ?? "OWNER", rolesJson, result.PlanType ?? "FREE", dtExpires, ("Login successful", false, email, result.EncryptionKey));
+                    return (true, result.Token ?? "", result.UserId?.ToString() ?? "", result.Role ?? "OWNER", permissionsJson, result.PlanType ?? "FREE", dtExpires, ("Login successful", false, email, result.EncryptionKey));
                 }
                 else if (result != null && result.RequiresVerification)
                 {

@@ -95,7 +95,7 @@ public class BlueReturnService
             .Select(a => a.Id)
             .ToListAsync();
             
-        List<int> expenseAccountIds = await context.Accounts
+        List<int> purchaseAccountIds = await context.Accounts
             .Where(a => a.Type == AccountType.Expense && a.Name.Contains("仕入"))
             .Select(a => a.Id)
             .ToListAsync();
@@ -120,10 +120,10 @@ public class BlueReturnService
                     sales -= tr.Amount;
 
                 // 仕入は借方（増加）
-                if (expenseAccountIds.Contains(tr.DebitAccountId))
+                if (purchaseAccountIds.Contains(tr.DebitAccountId))
                     purchases += tr.Amount;
                 // 仕入の貸方（減少）- 仕入戻し・返品など
-                if (expenseAccountIds.Contains(tr.CreditAccountId))
+                if (purchaseAccountIds.Contains(tr.CreditAccountId))
                     purchases -= tr.Amount;
             }
 
@@ -137,17 +137,17 @@ public class BlueReturnService
 
         AuthenticationState authenticationState = await _authStateProvider.GetAuthenticationStateAsync();
         string? userId = authenticationState.User.FindFirst(ClaimTypes.NameIdentifier)?.Value;
-        ApplicationUser? settings = null;
+        ApplicationUser? user = null;
         if (!string.IsNullOrEmpty(userId))
         {
-            settings = await context.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == userId);
+            user = await context.Users.AsNoTracking().FirstOrDefaultAsync(u => u.Id == userId);
         }
 
         // If there is no signed-in user id or no matching row, the first user in the table
         // supplies the name and address on the report.
-        if (settings == null)
+        if (user == null)
         {
-            settings = await context.Users.AsNoTracking().FirstOrDefaultAsync();
+            user = await context.Users.AsNoTracking().FirstOrDefaultAsync();
         }
 
         decimal netIncomeFromBS = bs.NetIncome;
@@ -190,11 +190,11 @@ public class BlueReturnService
         BlueReturnReport report = new BlueReturnReport
         {
             Year = year,
-            CompanyName = string.IsNullOrWhiteSpace(settings?.TradeName) ? (settings?.FullName ?? "屋号未設定") : settings.TradeName,
-            OwnerName = settings?.FullName ?? "氏名未設定",
-            Address = settings?.Address ?? "",
-            PhoneNumber = settings?.PhoneNumber ?? "",
-            BusinessType = string.IsNullOrWhiteSpace(settings?.Department) ? "サービス業" : settings!.Department!,
+            CompanyName = string.IsNullOrWhiteSpace(user?.TradeName) ? (user?.FullName ?? "屋号未設定") : user.TradeName,
+            OwnerName = user?.FullName ?? "氏名未設定",
+            Address = user?.Address ?? "",
+            PhoneNumber = user?.PhoneNumber ?? "",
+            BusinessType = string.IsNullOrWhiteSpace(user?.Department) ? "サービス業" : user!.Department!,
             PL = pl,
             BS = bs,
             MonthlyData = monthlyData,
@@ -253,16 +253,16 @@ public class BlueReturnService
             });
         }
 
-        decimal equityTotal = report.BS.TotalLiabilities + report.BS.TotalEquity + report.BS.NetIncome;
+        decimal liabilitiesAndEquityTotal = report.BS.TotalLiabilities + report.BS.TotalEquity + report.BS.NetIncome;
         // A difference of up to 1 yen is tolerated, so rounding in DataService does not raise a
         // critical warning.
-        if (Math.Abs(report.BS.TotalAssets - equityTotal) > 1m)
+        if (Math.Abs(report.BS.TotalAssets - liabilitiesAndEquityTotal) > 1m)
         {
             report.Warnings.Add(new ValidationWarning
             {
                 Severity = WarningSeverity.Critical,
                 Category = "貸借対照表",
-                Message = $"貸借が一致していません（資産: {report.BS.TotalAssets:C} ≠ 負債+資本: {equityTotal:C}）",
+                Message = $"貸借が一致していません（資産: {report.BS.TotalAssets:C} ≠ 負債+資本: {liabilitiesAndEquityTotal:C}）",
                 Suggestion = "仕訳に片方のみの計上がないか確認してください"
             });
         }

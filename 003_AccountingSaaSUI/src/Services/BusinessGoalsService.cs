@@ -125,8 +125,8 @@ public class BusinessGoalsService
         clean.Version = 1;
 
         var json = JsonSerializer.Serialize(clean, JsonOptions);
-        var bytes = new UTF8Encoding(false);
-        if (bytes.GetByteCount(json) > MaxDocumentBytes)
+        var utf8NoBom = new UTF8Encoding(false);
+        if (utf8NoBom.GetByteCount(json) > MaxDocumentBytes)
             return (false, "目標データが大きすぎます。");
 
         var path = GetLocalPath();
@@ -137,7 +137,7 @@ public class BusinessGoalsService
         // The JSON is written to a temporary file first and copied over the target, so a failed
         // write leaves the previous goals file intact.
         var tmp = path + ".tmp";
-        await File.WriteAllTextAsync(tmp, json, bytes);
+        await File.WriteAllTextAsync(tmp, json, utf8NoBom);
         File.Copy(tmp, path, overwrite: true);
         try { File.Delete(tmp); } catch { }
 

@@ -412,8 +412,8 @@ public class DataService
             // This is the last day of the month that current falls in, clipped to endDate below.
             // For a start date of 2024-03-15, current is 2024-03-01, the first window runs from
             // 03-15 to 03-31, and each month is keyed by current.
-            var nextMonth = current.AddMonths(1).AddDays(-1);
-            var actualEnd = nextMonth > endDate ? endDate : nextMonth;
+            var monthEnd = current.AddMonths(1).AddDays(-1);
+            var actualEnd = monthEnd > endDate ? endDate : monthEnd;
             var actualStart = current < startDate ? startDate : current;
 
             var transactionsInMonth = await context.Transactions
@@ -1093,11 +1093,11 @@ public class DataService
 
         // 経費科目または購入元資産科目に関する費用発生である場合の税額チェック
         bool isExpenseOrPurchaseAsset = debitAcc?.Type == AccountType.Expense || debitAcc?.Type == AccountType.Asset;
-        bool isRevenueOrSalesExpense = creditAcc?.Type == AccountType.Revenue;
+        bool isRevenueCredit = creditAcc?.Type == AccountType.Revenue;
         
         // Tax checks apply only to taxable users, and only for purchases (a debit to an expense or
         // asset) or sales (a credit to revenue).
-        if (isTaxable && (isExpenseOrPurchaseAsset || isRevenueOrSalesExpense))
+        if (isTaxable && (isExpenseOrPurchaseAsset || isRevenueCredit))
         {
             // 税率チェック（0%〜10%のみ）
             if (transaction.TaxRate < 0 || transaction.TaxRate > 0.10m)

@@ -106,7 +106,7 @@ public class RecurringTransactionService
         // it into BatchId.
         await _context.SaveChangesAsync(); // IDを確定させる
         
-        var now = DateTime.Today;
+        var today = DateTime.Today;
 
         foreach (var template in dbTemplates)
         {
@@ -116,7 +116,7 @@ public class RecurringTransactionService
             int preferredDay = cursor.Day;
             int safety = 0;
             
-            while (cursor <= now && safety < 1000)
+            while (cursor <= today && safety < 1000)
             {
                 datesToProcess.Add(cursor);
                 safety++;

@@ -35,7 +35,7 @@ public class ReceiptUploader : ComponentBase
     private string? errorMessage = null;
     private string? successMessage = null;
     
-    private void HandleDragOver()
+    private void HandleDragEnter()
     {
         isDragging = true;
     }
@@ -213,7 +213,7 @@ public class ReceiptUploader : ComponentBase
         // ondragenter and ondragleave only toggle the highlight; the drop itself reaches the
         // transparent InputFile overlay stretched across the area.
         builder.AddAttribute(47, "class", "upload-area " + (isDragging ? "dragging" : ""));
-        builder.AddAttribute(48, "ondragenter", EventCallback.Factory.Create<DragEventArgs>(this, HandleDragOver));
+        builder.AddAttribute(48, "ondragenter", EventCallback.Factory.Create<DragEventArgs>(this, HandleDragEnter));
         builder.AddAttribute(49, "ondragleave", EventCallback.Factory.Create<DragEventArgs>(this, HandleDragLeave));
 
         builder.OpenComponent<InputFile>(50);

@@ -1034,7 +1034,7 @@ namespace AccountingSaaS.UI.Components.Pages
                     new 
                     {
                         label = L.T("dashboard.chart.revenue"),
-                        data = months.Select(k => monthlyData[k].Item1).ToList(),
+                        data = months.Select(k => monthlyData[k].Revenue).ToList(),
                         backgroundColor = "rgba(75, 192, 192, 0.6)",
                         borderColor = "rgba(75, 192, 192, 1)",
                         borderWidth = 1
@@ -1042,7 +1042,7 @@ namespace AccountingSaaS.UI.Components.Pages
                     new 
                     {
                         label = L.T("dashboard.chart.expense"),
-                        data = months.Select(k => monthlyData[k].Item2).ToList(),
+                        data = months.Select(k => monthlyData[k].Expense).ToList(),
                         backgroundColor = "rgba(255, 99, 132, 0.6)",
                         borderColor = "rgba(255, 99, 132, 1)",
                         borderWidth = 1

@@ -355,7 +355,7 @@ public partial class Profile : ComponentBase
                     // With no role claim the rebuilt user becomes an owner, which also decides
                     // whether the checkout and billing buttons render.
                     var role = principal.FindFirst(ClaimTypes.Role)?.Value ?? "OWNER";
-                    var nu = new ApplicationUser
+                    var newUser = new ApplicationUser
                     {
                         Id = userId,
                         UserName = email,
@@ -366,8 +366,8 @@ public partial class Profile : ComponentBase
                     // A non-numeric Id still creates the user, but CloudUserId stays unset, and
                     // ActivateLicense refuses to run without it.
                     if (int.TryParse(userId, out var cloudUidLocal))
-                        nu.CloudUserId = cloudUidLocal;
-                    var create = await UserManager.CreateAsync(nu);
+                        newUser.CloudUserId = cloudUidLocal;
+                    var create = await UserManager.CreateAsync(newUser);
                     // The user is read back after creation so that the field holds the stored
                     // record rather than the in-memory object.
                     if (create.Succeeded)

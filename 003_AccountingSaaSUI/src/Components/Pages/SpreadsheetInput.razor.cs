@@ -31,7 +31,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
     // --- データ ---
     private List<InputRow> Rows = [];
     private List<Account> AllAccounts = [];
-    private List<Transaction> TransactionHistory = [];
+    private List<Transaction> RecentTransactions = [];
     private HashSet<string> ExcludedDescriptions = [];
     private decimal CurrentAssetBalance;
     private bool IsTaxablePerson;
@@ -369,7 +369,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
         await RefreshUserFlagsAsync();
 
         AllAccounts = await DbContext.Accounts.AsNoTracking().ToListAsync();
-        TransactionHistory = await DbContext.Transactions
+        RecentTransactions = await DbContext.Transactions
             .AsNoTracking()
             .OrderByDescending(t => t.Date)
             .Take(1000)
@@ -522,7 +522,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
         if (string.IsNullOrWhiteSpace(description))
             return AllAccounts;
 
-        var matched = TransactionHistory.Where(t => t.Description == description).ToList();
+        var matched = RecentTransactions.Where(t => t.Description == description).ToList();
         if (!matched.Any())
             return AllAccounts;
 
@@ -544,7 +544,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
     /// </summary>
     private List<string> GetDescriptionSuggestions()
     {
-        return TransactionHistory
+        return RecentTransactions
             .Select(t => t.Description)
             .Where(d => !string.IsNullOrWhiteSpace(d) && !ExcludedDescriptions.Contains(d))
             .Distinct()
@@ -795,7 +795,7 @@ public class SpreadsheetInput : ComponentBase, IAsyncDisposable
                 row.IsPosted = true;
                 row.IsDraft = false;
                 row.HasError = false;
-                this.TransactionHistory.Insert(0, created);
+                this.RecentTransactions.Insert(0, created);
                 // 登録済みになった下書きは下書きテーブルから消す。
                 await DeleteDraftRecordAsync(row);
                 await CalculateAssetBalance();

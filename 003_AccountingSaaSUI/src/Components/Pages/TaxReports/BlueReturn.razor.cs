@@ -99,7 +99,7 @@ public partial class BlueReturn
 
         // 未定義勘定科目を検出
         unmappedAccounts = Report.PL.Expenses
-            .Where(e => e.Amount != 0 && _configService_MapAccountName(e.AccountName) == null)
+            .Where(e => e.Amount != 0 && MapToStandardExpenseName(e.AccountName) == null)
             .ToList();
 
         // 標準経費名リストを取得
@@ -123,7 +123,7 @@ public partial class BlueReturn
     /// <summary>
     /// 勘定科目名を標準の経費科目名へ変換するヘルパー
     /// </summary>
-    private string? _configService_MapAccountName(string accountName)
+    private string? MapToStandardExpenseName(string accountName)
     {
         return EtaxConfigService.MapAccountName(accountName, "Expenses");
     }

@@ -27,7 +27,7 @@ public sealed class LedgerLoopOrchestrator
     /// Not a ULID: a prefix plus 32 lowercase hex digits from a GUID, for example "intent_"
     /// followed by 32 characters. The result is unique but not time-ordered.
     /// </summary>
-    public static string NewUlidPrefixed(string prefix) => prefix + Guid.NewGuid().ToString("N");
+    public static string NewPrefixedId(string prefix) => prefix + Guid.NewGuid().ToString("N");
 
     /// <summary>
     /// Returns the stored case or inserts a new one with default states. Two concurrent callers can
@@ -103,7 +103,7 @@ public sealed class LedgerLoopOrchestrator
 
         var intent = new CommitIntentRecord
         {
-            IntentId = string.IsNullOrWhiteSpace(req.IntentId) ? NewUlidPrefixed("intent_") : req.IntentId,
+            IntentId = string.IsNullOrWhiteSpace(req.IntentId) ? NewPrefixedId("intent_") : req.IntentId,
             TenantId = req.TenantId,
             LedgerId = req.LedgerId,
             CaseId = req.CaseId,
@@ -329,19 +329,19 @@ public sealed class LedgerLoopOrchestrator
             };
         }
 
-        var q = await _cloud.GetCommitResultAsync(tenantId, ledgerId, commitIdempotencyKey, ct);
-        if (q.Status == "succeeded" && q.Success)
+        var commitResult = await _cloud.GetCommitResultAsync(tenantId, ledgerId, commitIdempotencyKey, ct);
+        if (commitResult.Status == "succeeded" && commitResult.Success)
         {
             var caseRec = EnsureCase(intent.CaseId);
-            return await ApplyAuthoritySuccessAsync(intent, caseRec, q, draft, skipProjection: !applyProjection, ct);
+            return await ApplyAuthoritySuccessAsync(intent, caseRec, commitResult, draft, skipProjection: !applyProjection, ct);
         }
 
-        if (q.Status == "failed_final")
+        if (commitResult.Status == "failed_final")
         {
             intent.State = "failed_final";
-            intent.LastErrorCode = q.ErrorCode;
+            intent.LastErrorCode = commitResult.ErrorCode;
             _store.SaveIntent(intent);
-            return LoopOperationResult.Fail(q.ErrorCode ?? "COMMIT_FAILED_FINAL", q.Error ?? "failed_final", false)
+            return LoopOperationResult.Fail(commitResult.ErrorCode ?? "COMMIT_FAILED_FINAL", commitResult.Error ?? "failed_final", false)
                 .With(intent);
         }
 
@@ -353,7 +353,7 @@ public sealed class LedgerLoopOrchestrator
         cr.ProjectionStatus = "reconciliation_required";
         cr.ProcessingState = "commit_unknown";
         _store.SaveCase(cr);
-        return LoopOperationResult.Fail(q.ErrorCode ?? "NOT_FOUND", "Commit result not yet available.", retryable: true)
+        return LoopOperationResult.Fail(commitResult.ErrorCode ?? "NOT_FOUND", "Commit result not yet available.", retryable: true)
             .With(intent, cr);
     }
 

@@ -23,7 +23,7 @@ public sealed class MockLedgerLoopCloudClient : ICloudAuthorityClient
         if (_approveByDraft.TryGetValue(req.DraftId, out var existing))
             return Task.FromResult(existing);
 
-        var approvalRecordId = LedgerLoopOrchestrator.NewUlidPrefixed("approval_");
+        var approvalRecordId = LedgerLoopOrchestrator.NewPrefixedId("approval_");
         var walkthroughHash = LedgerLoopHashes.WalkthroughHash(req.Walkthrough);
         var draftHash = LedgerLoopHashes.DraftContentHash(req.DraftContent);
         var approvedAt = DateTime.UtcNow;
@@ -51,7 +51,7 @@ public sealed class MockLedgerLoopCloudClient : ICloudAuthorityClient
         if (_stageByIdem.TryGetValue(key, out var cached))
             return Task.FromResult(cached);
 
-        var id = LedgerLoopOrchestrator.NewUlidPrefixed("staged_");
+        var id = LedgerLoopOrchestrator.NewPrefixedId("staged_");
         var result = new CloudStageResult(true, id, verifiedHash);
         _stageByIdem[key] = result;
         return Task.FromResult(result);
@@ -83,10 +83,10 @@ public sealed class MockLedgerLoopCloudClient : ICloudAuthorityClient
         row.Status = "in_progress";
         // The ++ is not atomic, and seq is not used.
         var seq = ++_commitSeq;
-        var txn = LedgerLoopOrchestrator.NewUlidPrefixed("txn_");
-        var receipt = LedgerLoopOrchestrator.NewUlidPrefixed("rcpt_");
-        var link = LedgerLoopOrchestrator.NewUlidPrefixed("link_");
-        var audit = LedgerLoopOrchestrator.NewUlidPrefixed("aud_");
+        var txn = LedgerLoopOrchestrator.NewPrefixedId("txn_");
+        var receipt = LedgerLoopOrchestrator.NewPrefixedId("rcpt_");
+        var link = LedgerLoopOrchestrator.NewPrefixedId("link_");
+        var audit = LedgerLoopOrchestrator.NewPrefixedId("aud_");
         var at = DateTime.UtcNow;
 
         var ok200 = new CloudCommitResult(
