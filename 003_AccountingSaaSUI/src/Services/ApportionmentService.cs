@@ -88,15 +88,14 @@ namespace AccountingSaaS.UI.Services
                     .Where(t => t.Date >= startDate.Date && t.Date < endDate.Date.AddDays(1) && t.DebitAccountId == rule.AccountId)
                     .SumAsync(t => t.Amount);
 
-                var totalCredit = await context.Transactions
-                    .Where(t => t.Date >= startDate.Date && t.Date < endDate.Date.AddDays(1) && t.CreditAccountId == rule.AccountId
-                        && !(t.Type == TransactionType.Adjustment && t.DebitAccountId == drawingsAccount.Id))
-                    .SumAsync(t => t.Amount);
-
-                var alreadyPosted = await context.Transactions
-                    .Where(t => t.Date >= startDate.Date && t.Date < endDate.Date.AddDays(1) && t.CreditAccountId == rule.AccountId
-                        && t.Type == TransactionType.Adjustment && t.DebitAccountId == drawingsAccount.Id)
-                    .SumAsync(t => t.Amount);
+                // Credits are read once and split into transfers to drawings already posted and the
+                // rest.
+                var credits = await context.Transactions
+                    .Where(t => t.Date >= startDate.Date && t.Date < endDate.Date.AddDays(1) && t.CreditAccountId == rule.AccountId)
+                    .Select(t => new { t.Amount, Posted = t.Type == TransactionType.Adjustment && t.DebitAccountId == drawingsAccount.Id })
+                    .ToListAsync();
+                var totalCredit = credits.Where(c => !c.Posted).Sum(c => c.Amount);
+                var alreadyPosted = credits.Where(c => c.Posted).Sum(c => c.Amount);
 
                 // Net debit balance for the year; credit entries reduce it, except transfers to
                 // drawings already posted for that year, which are deducted from the share below.
