@@ -417,7 +417,7 @@ public class DataService
             var actualStart = current < startDate ? startDate : current;
 
             var transactionsInMonth = await context.Transactions
-                .Where(t => t.Date >= actualStart && t.Date < actualEnd.Date.AddDays(1))
+                .Where(t => t.Date >= actualStart && t.Date < TaxHelper.ExclusiveEnd(actualEnd))
                 .ToListAsync();
 
             foreach (var t in transactionsInMonth)
@@ -902,7 +902,7 @@ public class DataService
 
         // 今月の取引と過去6ヶ月の取引
         var currentMonthTransactions = transactions
-            .Where(t => t.Date >= startOfMonth && t.Date < endOfMonth.AddDays(1))
+            .Where(t => t.Date >= startOfMonth && t.Date < TaxHelper.ExclusiveEnd(endOfMonth))
             .ToList();
         var healthAvgTransactions = await context.Transactions
             .Where(t => t.Date >= sixMonthsAgo && t.Date < startOfMonth)
