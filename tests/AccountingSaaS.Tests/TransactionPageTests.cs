@@ -310,6 +310,19 @@ public class TransactionPageTests
         var generated = await QueryAsync(ctx, db => db.Transactions.SingleAsync(t => t.Description == desc));
         Assert.Equal((6000m, DateTime.Today, sales.Id, cash.Id), (generated.Amount, generated.Date, generated.DebitAccountId, generated.CreditAccountId));
 
+        // The state a run through 31 January leaves: due on February's last day. Later months keep the 31st.
+        var year = DateTime.Today.Year - 1;
+        using (var scope = ctx.Services.CreateScope())
+        {
+            var recurring = scope.ServiceProvider.GetRequiredService<RecurringTransactionService>();
+            var template = await scope.ServiceProvider.GetRequiredService<ApplicationDbContext>().RecurringTransactions.SingleAsync(r => r.Id == created.Id);
+            (template.LastGeneratedDate, template.NextDueDate) = (new DateTime(year, 1, 31), new DateTime(year, 2, DateTime.DaysInMonth(year, 2)));
+            await recurring.ProcessTransactionsAsync([template], includeCatchUp: false);
+        }
+        var monthEnd = await QueryAsync(ctx, db => db.Transactions.Where(t => t.Description == desc && t.Id != generated.Id).Select(t => t.Date).SingleAsync());
+        var nextDue = await QueryAsync(ctx, db => db.RecurringTransactions.Where(r => r.Id == created.Id).Select(r => r.NextDueDate).SingleAsync());
+        Assert.Equal((1, 1), (monthEnd.AddDays(1).Day, nextDue.AddDays(1).Day));
+
         nav.NavigateTo($"/recurring-transactions/edit/{created.Id}");
         page.WaitForElement("button.btn-danger").Click();
         page.WaitForAssertion(() => Assert.Null(ListRow(page, desc)), Wait);

@@ -54,7 +54,7 @@ public class RecurringTransactionService
             if (t.NextDueDate < new DateTime(2000, 1, 1)) continue;
             // The original day of month is kept so that a short month does not permanently pull
             // later dates earlier, e.g. 31 Jan -> 29 Feb -> 31 Mar.
-            int preferredDay = t.NextDueDate.Day;
+            int preferredDay = PreferredDay(t, t.NextDueDate.Date);
             var cursor = t.NextDueDate.Date;
             // Caps each template at 1000 dates, so a far-past monthly due date counts at most 1000
             // rather than looping without end.
@@ -113,7 +113,7 @@ public class RecurringTransactionService
             var datesToProcess = new List<DateTime>();
             var cursor = template.NextDueDate.Date;
             if (cursor < new DateTime(2000, 1, 1)) cursor = DateTime.Today;
-            int preferredDay = cursor.Day;
+            int preferredDay = PreferredDay(template, cursor);
             int safety = 0;
             
             while (cursor <= today && safety < 1000)
@@ -182,6 +182,13 @@ public class RecurringTransactionService
         // earlier remains without its entries.
         await _context.SaveChangesAsync();
     }
+
+    // A monthly due date clamped to a short month's end keeps the day of the last generated date,
+    // so 31 January, then 28 February, then 31 March again.
+    private static int PreferredDay(RecurringTransaction template, DateTime dueDate) =>
+        template.Frequency == RecurringFrequency.Monthly && template.LastGeneratedDate is DateTime last
+            && last.Day > dueDate.Day && AdvanceMonthly(last.Date, last.Day) == dueDate
+            ? last.Day : dueDate.Day;
 
     internal static DateTime AdvanceMonthly(DateTime from, int preferredDay)
     {
