@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 using AccountingSaaS.UI.Data;
 using AccountingSaaS.UI.Services;
 using Microsoft.EntityFrameworkCore;
@@ -105,6 +106,12 @@ public class ServiceJobTests
         Assert.Equal(
             listed.Select(t => (t.Date, t.Description, t.Amount, t.DebitAccountId, t.CreditAccountId, t.TaxRate, t.TaxAmount, t.IsQualifiedInvoice, t.InvoiceRegistrationNumber)),
             imported.Select(t => (t.Date, t.Description, t.Amount, t.DebitAccountId, t.CreditAccountId, t.TaxRate, t.TaxAmount, t.IsQualifiedInvoice, t.InvoiceRegistrationNumber)));
+
+        // Names the import has not seen yet are created with the type their name implies; receivables are assets.
+        var rows = $"日付,摘要,金額,借方勘定,貸方勘定\n2010-05-01,{tag},1000,受取手形{tag},売上高{tag}\n2010-05-02,{tag},500,未収入金{tag},受取利息{tag}\n";
+        Assert.Equal(2, (await scope.ServiceProvider.GetRequiredService<CsvImportService>().ImportTransactionsAsync(new MemoryStream(Encoding.UTF8.GetBytes(rows)))).SuccessCount);
+        var types = await db.Accounts.AsNoTracking().Where(a => a.Name.EndsWith(tag)).ToDictionaryAsync(a => a.Name[..^tag.Length], a => a.Type);
+        Assert.Equal((AccountType.Asset, AccountType.Asset, AccountType.Revenue, AccountType.Revenue), (types["受取手形"], types["未収入金"], types["売上高"], types["受取利息"]));
     }
 
     [Fact]

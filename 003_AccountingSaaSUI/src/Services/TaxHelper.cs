@@ -136,9 +136,13 @@ public static class TaxHelper
     /// </summary>
     public static AccountType InferAccountType(string? accountName)
     {
-        // Checks run in order revenue, asset, liability, equity; the first match wins, so 受取手形 is
-        // revenue and 未収入金 is revenue through 収入.
+        // Checks run in order revenue, asset, liability, equity; the first match wins. Receivables
+        // come first, as 受取手形 and 未収入金 hold the revenue fragments 受取 and 収入.
         if (string.IsNullOrWhiteSpace(accountName)) return AccountType.Expense;
+
+        if (accountName.Contains("受取手形", StringComparison.OrdinalIgnoreCase)
+            || accountName.Contains("未収", StringComparison.OrdinalIgnoreCase))
+            return AccountType.Asset;
 
         // 収益
         if (accountName.Contains("売上", StringComparison.OrdinalIgnoreCase)
