@@ -54,8 +54,8 @@ public class RecurringTransactionService
             if (t.NextDueDate < new DateTime(2000, 1, 1)) continue;
             // The original day of month is kept so that a short month does not permanently pull
             // later dates earlier, e.g. 31 Jan -> 29 Feb -> 31 Mar.
-            int preferredDay = PreferredDay(t, t.NextDueDate.Date);
             var cursor = t.NextDueDate.Date;
+            int preferredDay = PreferredDay(t, cursor);
             // Caps each template at 1000 dates, so a far-past monthly due date counts at most 1000
             // rather than looping without end.
             int safety = 0;

@@ -136,8 +136,8 @@ public static class TaxHelper
     /// </summary>
     public static AccountType InferAccountType(string? accountName)
     {
-        // Checks run in order revenue, asset, liability, equity; the first match wins. Receivables
-        // come first, as 受取手形 and 未収入金 hold the revenue fragments 受取 and 収入.
+        // Checks run in order receivables, revenue, asset, liability, equity; the first match wins.
+        // Receivables come first, as 受取手形 and 未収入金 hold the revenue fragments 受取 and 収入.
         if (string.IsNullOrWhiteSpace(accountName)) return AccountType.Expense;
 
         if (accountName.Contains("受取手形", StringComparison.OrdinalIgnoreCase)
@@ -158,7 +158,6 @@ public static class TaxHelper
             || accountName.Contains("預金", StringComparison.OrdinalIgnoreCase)
             || accountName.Contains("銀行", StringComparison.OrdinalIgnoreCase)
             || accountName.Contains("売掛", StringComparison.OrdinalIgnoreCase)
-            || accountName.Contains("未収", StringComparison.OrdinalIgnoreCase)
             || accountName.Contains("前払", StringComparison.OrdinalIgnoreCase)
             || accountName.Contains("立替", StringComparison.OrdinalIgnoreCase)
             || accountName.Contains("仮払", StringComparison.OrdinalIgnoreCase)
